@@ -17,7 +17,7 @@ internal class Program
 
         // Enforce the license on every page (fail-closed). Only the Index / Error /
         // Privacy pages and static assets are reachable without an activated license.
-        builder.Services.AddRazorPages(options => options.Conventions.ConfigureFilter(new RequireLicenseFilter()));
+        builder.Services.AddRazorPages(options => options.Conventions.ConfigureFilter(new RequireLicenseFilter())).WithRazorPagesRoot("/src/PrintControlWeb/Pages");
 
         // Resolve the DB path: env override > the LocalDb connection string when it is
         // an absolute path > a common machine-wide location.

@@ -159,7 +159,7 @@ public static class SqliteCipher
     {
         try
         {
-            using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path};Mode=ReadWrite");
+            using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path};Mode=ReadWrite;Pooling=False");
             conn.Open();
             using var cmd = conn.CreateCommand();
 

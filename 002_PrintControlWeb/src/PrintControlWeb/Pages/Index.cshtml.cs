@@ -295,9 +295,9 @@ public class IndexModel(WebDbContext db) : PageModel
         {
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "PrintControl", "cloud.url");
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
-                var fromFile = File.ReadAllText(path).Trim().TrimEnd('/');
+                var fromFile = System.IO.File.ReadAllText(path).Trim().TrimEnd('/');
                 if (!string.IsNullOrWhiteSpace(fromFile))
                     return fromFile;
             }

@@ -26,7 +26,7 @@ public class IndexModel : PageModel
     public string? DecisionFilter { get; set; }
     public string? DateFilter { get; set; }
 
-    public async Task OnGetAsync(string? user, string? decision, string? date, int page = 1)
+    public async Task OnGetAsync(string? user, string? decision, string? date, [FromQuery] int page = 1)
     {
         UserFilter = user;
         DecisionFilter = decision;
