@@ -18,5 +18,13 @@ for t in tests/PrintControlWeb.Tests tests/PrintControlService.Tests; do
   count /tmp/pc-test.log
 done
 
+# The net48 admin's tests run under Mono with xunit's console runner, on a virtual display.
+xvfb-run -a -s "-screen 0 1024x768x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+  tests/PrintControlAdmin.Tests/bin/Debug/net48/PrintControlAdmin.Tests.dll 2>&1 | tee /tmp/pc-admin.log
+[ "${PIPESTATUS[0]}" -eq 0 ] || status=1
+read -r t e f s <<<"$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/pc-admin.log | grep -oE '[0-9]+' | xargs)"
+passed=$((passed + ${t:-0} - ${e:-0} - ${f:-0} - ${s:-0})); failed=$((failed + ${f:-0} + ${e:-0}))
+[ -n "${t:-}" ] || status=1
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ] && [ "$status" -eq 0 ]

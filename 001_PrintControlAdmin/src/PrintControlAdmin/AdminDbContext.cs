@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using PrintControlAdmin.Models;
+using PrintControlWeb.Models;
 using PrintControl.Security;
 
 namespace PrintControlAdmin;

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using PrintControlAdmin.Models;
+using PrintControlWeb.Models;
 
 namespace PrintControlAdmin;
 
@@ -20,7 +20,7 @@ public class EditQuotaDialog : Form
     {
         _arabic = arabic;
         _chkBlocked.Text = arabic ? "محظور" : "Blocked";
-        float scale = DeviceDpi / 96f;
+        float scale; using (var g = CreateGraphics()) scale = g.DpiX / 96f;
         int S(int v) => (int)Math.Round(v * scale);
 
         Text = existing == null ? (arabic ? "إضافة مستخدم" : "Add User") : (arabic ? "تعديل الحصة" : "Edit Quota");
@@ -121,7 +121,6 @@ public class EditQuotaDialog : Form
         var btnCancel = Brand.MakeButton(arabic ? "إلغاء" : "Cancel", ButtonKind.Secondary, scale);
         btnCancel.Margin = new Padding(0);
         btnSave.Margin = new Padding(S(8), 0, S(8), 0);
-        btnSave.DialogResult = DialogResult.OK;
         btnCancel.DialogResult = DialogResult.Cancel;
         btnCancel.MinimumSize = btnSave.MinimumSize = new Size(S(96), S(34));
         btnPanel.Controls.Add(btnCancel);
@@ -157,6 +156,7 @@ public class EditQuotaDialog : Form
                 IsKnownUser  = true,
                 IsBlocked    = _chkBlocked.Checked
             };
+            DialogResult = DialogResult.OK;
         };
     }
 }
