@@ -67,6 +67,9 @@ internal class Program
                 await db.Database.EnsureCreatedAsync();
             }
 
+            // Tables and columns LocalStore owns, so the lists below find them whichever program created the DB.
+            await scope.ServiceProvider.GetRequiredService<PrintControlService.Storage.LocalStore>().EnsureDatabaseCreatedAsync();
+
             // Write-ahead logging and a busy timeout reduce SQLITE_BUSY failures
             // under concurrent access.
             try { await db.Database.ExecuteSqlRawAsync("PRAGMA journal_mode=WAL;"); }
@@ -128,6 +131,8 @@ internal class Program
                 "ALTER TABLE PrintJobs ADD COLUMN PolicyMatchedRules TEXT",
                 "ALTER TABLE PrintJobs ADD COLUMN WatermarkEnabled INTEGER NOT NULL DEFAULT 0",
                 "ALTER TABLE PrintJobs ADD COLUMN WatermarkText TEXT",
+                "ALTER TABLE PrintJobs ADD COLUMN SourceJobId INTEGER NOT NULL DEFAULT 0",
+                "ALTER TABLE PrintJobs ADD COLUMN SyncedAt TEXT",
             })
             {
                 try { await db.Database.ExecuteSqlRawAsync(stmt); }

@@ -487,7 +487,7 @@ public class CloudSyncWorker : BackgroundService
                     continue;   // retried on the next sync cycle
                 }
                 ok = _registry.ReleaseHeld(d.PrinterName, d.SpoolerJobId, d.TargetPrinterName, _logger,
-                    token, targetHost: gwHost, targetPort: gwPort);
+                    token, gatewayHost: gwHost, gatewayPort: gwPort);
             }
             else
             {
@@ -641,7 +641,7 @@ public class CloudSyncWorker : BackgroundService
                 }
                 token = tok; gwHost = host; gwPort = port;
                 ok = _registry.ReleaseHeld(d.PrinterName, d.SpoolerJobId, d.TargetPrinter, _logger,
-                    token, targetHost: gwHost, targetPort: gwPort);
+                    token, gatewayHost: gwHost, gatewayPort: gwPort);
             }
             else
             {
@@ -654,7 +654,7 @@ public class CloudSyncWorker : BackgroundService
                 j => j.SpoolerJobId == d.SpoolerJobId && j.PrinterName == d.PrinterName, ct);
             if (job is not null)
                 job.Decision = string.Equals(d.Action, "approve", StringComparison.OrdinalIgnoreCase)
-                    ? PrintDecision.Permit
+                    ? PrintDecision.Allow
                     : PrintDecision.Block;
 
             d.Applied = true;

@@ -239,18 +239,18 @@ public class KyoceraClient : IDisposable
 
     public Task<bool> CreateAccountAsync(string kyoceraId, string accountName, int pageLimit)
         => AddEditAccountAsync(kyoceraId, accountName, pageLimit, editType: 0,
-                               pageLimit > 0 ? KyoceraAccountMode.Limit : KyoceraAccountMode.Unlimited);
+                               pageLimit > 0 ? KyoceraAccountMode.Limited : KyoceraAccountMode.Unlimited);
 
     public Task<bool> UpdateAccountLimitAsync(string kyoceraId, string accountName, int pageLimit)
         => AddEditAccountAsync(kyoceraId, accountName, pageLimit, editType: 1,
-                               pageLimit > 0 ? KyoceraAccountMode.Limit : KyoceraAccountMode.Unlimited);
+                               pageLimit > 0 ? KyoceraAccountMode.Limited : KyoceraAccountMode.Unlimited);
 
     public Task<bool> DisableAccountAsync(string kyoceraId, string accountName)
         => AddEditAccountAsync(kyoceraId, accountName, pageLimit: 0, editType: 1, KyoceraAccountMode.Blocked);
 
     public Task<bool> EnableAccountAsync(string kyoceraId, string accountName, int restoredLimit)
         => AddEditAccountAsync(kyoceraId, accountName, restoredLimit, editType: 1,
-                               restoredLimit > 0 ? KyoceraAccountMode.Limit : KyoceraAccountMode.Unlimited);
+                               restoredLimit > 0 ? KyoceraAccountMode.Limited : KyoceraAccountMode.Unlimited);
 
     /// <summary>
     /// model.htm URL for the NewAcc page. In Edit mode (editType=1) the account id is passed as arg3;

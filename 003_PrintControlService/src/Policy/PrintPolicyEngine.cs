@@ -42,7 +42,7 @@ public static class PrintPolicyEngine
             using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.ValueKind != JsonValueKind.Array)
                 return result;
-            rules = doc.RootElement.EnumerateArray().ToList();
+            rules = doc.RootElement.EnumerateArray().Select(r => r.Clone()).ToList(); // outlive the document
         }
         catch
         {

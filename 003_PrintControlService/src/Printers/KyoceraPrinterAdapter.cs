@@ -94,10 +94,10 @@ public sealed class KyoceraPrinterAdapter : IPrinterAdapter, IAsyncDisposable
 
         return new PrinterProbeResult(
             Reachable: snmpOk || loginOk,
-            VendorSuggestion: loginOk ? "vendor-http" : snmpOk ? "snmp" : "none",
+            Channel: loginOk ? "vendor-http" : snmpOk ? "snmp" : "none",
             Model: identity.Model,
             Serial: identity.SerialNumber,
-            StatusLine: snmpOk ? status!.Status : loginOk ? "Reachable" : "Offline",
+            Status: snmpOk ? status!.Status : loginOk ? "Reachable" : "Offline",
             Notes: notes.ToArray());
     }
 
@@ -203,7 +203,7 @@ public sealed class KyoceraPrinterAdapter : IPrinterAdapter, IAsyncDisposable
         if (client is null)
             return AdapterResult.Failed("Kyocera login failed.");
 
-        bool ok = policy == UnattributedJobPolicy.HoldPending
+        bool ok = policy == UnattributedJobPolicy.Reject
             ? await client.LockMobileAsync()
             : await client.UnlockMobileAsync();
 

@@ -97,7 +97,7 @@ public class QuotaEngine
 
         // Enforce-like policy + unreachable Kyocera printer: hold (fail closed), no bypass.
         if (enforceLike && kyoAcc is not null &&
-            _deviceHealth.IsUnreachable(job.PrinterName, TimeSpan.FromMinutes(5), isResilientPrinter: false))
+            _deviceHealth.IsUnreachable(job.PrinterName, TimeSpan.FromMinutes(5), unknownAsUnreachable: true))
         {
             _logger.LogWarning(
                 "Kyocera Command Center unreachable for '{Printer}' under enforce-like policy — holding {User} (fail-closed).",

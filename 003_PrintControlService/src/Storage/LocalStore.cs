@@ -195,7 +195,7 @@ public class LocalStore : ILocalStore
                 // Negative deltas (counter reset by admin/cleaning) are ignored
                 // so we never go negative.
                 var delta = status.TotalPageCount - existing.TotalPageCount;
-                if (delta > 0)
+                if (delta > 0 && existing.TotalPageCount > 0)
                     existing.PagesToday += delta;
             }
 

@@ -201,7 +201,7 @@ public static class SqliteCipher
         try { if (File.Exists(enc)) File.Delete(enc); } catch { return; }
 
         // Export the plaintext DB into a freshly attached, keyed copy, then swap it in.
-        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path}"))
+        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path};Pooling=False"))
         {
             conn.Open();
             using var cmd = conn.CreateCommand();

@@ -15,6 +15,8 @@ public class PrintJob
     public int SpoolerJobId { get; set; }
     public PrintDecision Decision { get; set; }
     public bool SyncedToCloud { get; set; }
+    public int SourceJobId { get; set; }
+    public DateTime? SyncedAt { get; set; }
     public int PolicyPackVersion { get; set; }
     public string? PolicyMatchedRules { get; set; }
     public bool WatermarkEnabled { get; set; }

@@ -80,7 +80,7 @@ namespace PrintControl.Security
         {
             try
             {
-                using var conn = new SqliteConnection($"Data Source={path};Mode=ReadWrite");
+                using var conn = new SqliteConnection($"Data Source={path};Mode=ReadWrite;Pooling=False");
                 conn.Open();
                 using var cmd = conn.CreateCommand();
                 if (mode == CipherMode.Keyed)
@@ -124,7 +124,7 @@ namespace PrintControl.Security
             string enc = path + ".enc";
             try { if (File.Exists(enc)) File.Delete(enc); } catch { return; }
 
-            using (var conn = new SqliteConnection($"Data Source={path}"))
+            using (var conn = new SqliteConnection($"Data Source={path};Pooling=False"))
             {
                 conn.Open();
 
