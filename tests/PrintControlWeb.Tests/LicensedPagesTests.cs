@@ -110,6 +110,23 @@ public class LicensedPagesTests : IClassFixture<WebApp>
     }
 
     [Fact]
+    public async Task Printers_scan_of_127_0_0_lists_the_printer_stand_in()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "printer-snmpd.sh"))) dir = dir.Parent!;
+        void Snmpd(string verb) => System.Diagnostics.Process.Start("sh", [Path.Combine(dir.FullName, "stubs", "printer-snmpd.sh"), verb, "2"])!.WaitForExit();
+        ThreadPool.SetMinThreads(64, 64); // the scan blocks a pool thread per probe
+        Snmpd("start");
+        try
+        {
+            var html = await WebApp.Post(client, "/Printers", "/Printers?handler=Scan", ("Subnet", "127.0.0"), ("ScanCommunity", "public"));
+            Assert.Contains("Found 1 printer(s) on 127.0.0.x", html);
+            Assert.Contains("KYOCERA-TEST-2|||127.0.0.2|||public", html);
+        }
+        finally { Snmpd("stop"); }
+    }
+
+    [Fact]
     public async Task Mobile_lists_the_inbox_files()
     {
         var inbox = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrintControl", "inbox");
