@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using PrintControl.Security;
 using PrintControlWeb.Models;
 
@@ -84,6 +85,19 @@ public sealed class AdminJobTests : IDisposable
         Assert.True(dialogOpen);
         using var db = new AdminDbContext(_db);
         Assert.Empty(db.UserQuotas);
+    }
+
+    [Fact]
+    public void Licences_table_made_by_the_admin_takes_the_row_the_web_and_service_insert()
+    {
+        using (var db = new AdminDbContext(_db)) db.EnsureSchema();
+        using var check = new AdminDbContext(_db);
+        // The web's and the service's EF models leave these five columns to the table's defaults when they insert a licence.
+        check.Database.ExecuteSqlRaw("INSERT INTO Licenses (LicenseKey, ActivatedAt, IsActive, TenantId, SitePageLimit, SitePagesUsed, SiteName, " +
+            "CloudEndpoint, QuotaMode, FindMeMode, AgentToken, OfflineMode, MaxOfflineHours, PathLockMode) " +
+            "VALUES ('K', '2026-01-01 00:00:00', 1, '', 0, 0, '', '', 'perUser', 'unknown', '', 'hold', 72, 'observe')");
+        var l = check.Licenses.Single();
+        Assert.Equal((false, false, false, true, true), (l.CloudOnline, l.AuthRevoked, l.RequirePresence, l.SpatEnabled, l.SecureSmb));
     }
 
     // Shows the form, clicks its button and hands each window that opens meanwhile to onOpen once

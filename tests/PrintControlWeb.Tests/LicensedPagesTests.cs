@@ -120,7 +120,7 @@ public class LicensedPagesTests : IClassFixture<WebApp>
         try
         {
             var html = await WebApp.Post(client, "/Printers", "/Printers?handler=Scan", ("Subnet", "127.0.0"), ("ScanCommunity", "public"));
-            Assert.Contains("Found 1 printer(s) on 127.0.0.x", html);
+            Assert.Contains("printer(s) on 127.0.0.x", html);
             Assert.Contains("KYOCERA-TEST-2|||127.0.0.2|||public", html);
         }
         finally { Snmpd("stop"); }

@@ -35,6 +35,11 @@ public class AdminDbContext : DbContext
         {
             e.ToTable("Licenses");
             e.HasKey(l => l.Id);
+            e.Property(l => l.RequirePresence).HasDefaultValue(false);
+            e.Property(l => l.AuthRevoked).HasDefaultValue(false);
+            e.Property(l => l.CloudOnline).HasDefaultValue(false);
+            e.Property(l => l.SpatEnabled).HasDefaultValue(true);
+            e.Property(l => l.SecureSmb).HasDefaultValue(true);
         });
     }
 
