@@ -42,9 +42,6 @@ namespace Lextm.SharpSnmpLib
     public sealed class TimeTicks(uint value) : ISnmpData { public uint ToUInt32() => value; }
     public sealed class Counter64(ulong value) : ISnmpData { public ulong ToUInt64() => value; }
     public sealed class Null : ISnmpData { }
-    public sealed class NoSuchObject : ISnmpData { }
-    public sealed class NoSuchInstance : ISnmpData { }
-    public sealed class EndOfMibView : ISnmpData { }
 }
 
 namespace Lextm.SharpSnmpLib.Messaging
@@ -114,15 +111,12 @@ namespace Lextm.SharpSnmpLib.Messaging
         {
             0x02 => new Integer32((int)ReadInteger(v)),
             0x04 => new OctetString(v),
-            0x05 => new Null(),
+            0x05 or 0x80 or 0x81 or 0x82 => new Null(), // v2c noSuchObject / noSuchInstance / endOfMibView carry no value
             0x06 => new ObjectIdentifier(DecodeOid(v)),
             0x41 => new Counter32((uint)ReadUnsigned(v)),
             0x42 => new Gauge32((uint)ReadUnsigned(v)),
             0x43 => new TimeTicks((uint)ReadUnsigned(v)),
             0x46 => new Counter64(ReadUnsigned(v)),
-            0x80 => new NoSuchObject(),
-            0x81 => new NoSuchInstance(),
-            0x82 => new EndOfMibView(),
             _ => throw new NotSupportedException($"SNMP type 0x{tag:X2} is not supported")
         };
 

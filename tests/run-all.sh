@@ -14,7 +14,8 @@ count() { # $1 = log file; adds its totals
 }
 
 for t in tests/PrintControlWeb.Tests tests/PrintControlService.Tests; do
-  dotnet test "$t" --no-build 2>&1 | tee /tmp/pc-test.log || status=1
+  dotnet test "$t" --no-build 2>&1 | tee /tmp/pc-test.log
+  [ "${PIPESTATUS[0]}" -eq 0 ] || status=1
   count /tmp/pc-test.log
 done
 

@@ -69,21 +69,4 @@ public class SnmpTests : IClassFixture<PrinterStandIns>
         var row = Assert.Single(await db.Store.GetPrinterStatusesAsync());
         Assert.Equal(("Office", "Idle", 4321, "VCF1234567"), (row.PrinterName, row.Status, row.TotalPageCount, row.SerialNumber));
     }
-
-    [Fact]
-    public async Task PagesToday_GrowsByCounterDifference_AndAnOfflinePollDoesNotCountTheWholeCounter()
-    {
-        var db = new TestDb();
-        async Task<int> Poll(string state, int total)
-        {
-            await db.Store.UpsertPrinterStatusAsync(new PrinterStatus { PrinterName = "Office", Status = state, TotalPageCount = total });
-            return (await db.Store.GetPrinterStatusesAsync()).Single().PagesToday;
-        }
-
-        Assert.Equal(0, await Poll("Idle", 1000));
-        Assert.Equal(55, await Poll("Idle", 1055));
-        Assert.Equal(55, await Poll("Offline", 0));
-        Assert.Equal(55, await Poll("Idle", 1060));
-        Assert.Equal(65, await Poll("Idle", 1070));
-    }
 }

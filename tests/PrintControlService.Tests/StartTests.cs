@@ -39,24 +39,23 @@ public class StartTests
     }
 
     [Fact]
-    public async Task Start_OnDbCreatedByTheWeb_AddsTheServiceColumns()
+    public async Task Start_OnDbCreatedByAnotherProgram_AddsTheServiceTablesAndColumns()
     {
         var dbPath = Path.Combine(Path.GetTempPath(), $"pc-svc-web-first-{Guid.NewGuid():N}.db");
         PrintControl.Security.SqliteCipher.Initialize(dbPath);
         using (var web = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>()
                    .UseSqlite($"Data Source={dbPath};Pooling=False").AddInterceptors(new PrintControl.Security.SqlCipherInterceptor()).Options))
         {
-            // The tables as the web's EnsureCreated makes them (its models only), keyed as the web keys them.
+            // Tables as the admin's or the web's EnsureCreated makes them from their own models (the admin maps no
+            // ConfiguredPrinters), keyed the same way.
             web.Database.ExecuteSqlRaw(@"CREATE TABLE PrintJobs (Id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
                 UserName TEXT NOT NULL, PrinterName TEXT NOT NULL, DocumentName TEXT NOT NULL, PageCount INTEGER NOT NULL,
                 IsColor INTEGER NOT NULL, IsDuplex INTEGER NOT NULL, SpoolerJobId INTEGER NOT NULL, Decision INTEGER NOT NULL,
                 ReceivedAt TEXT NOT NULL, SyncedToCloud INTEGER NOT NULL)");
-            web.Database.ExecuteSqlRaw(@"CREATE TABLE ConfiguredPrinters (Id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
-                Name TEXT NOT NULL, IpAddress TEXT NOT NULL, SnmpCommunity TEXT NOT NULL, IsActive INTEGER NOT NULL, AddedAt TEXT NOT NULL)");
             web.Database.ExecuteSqlRaw(@"CREATE TABLE Licenses (Id INTEGER PRIMARY KEY AUTOINCREMENT, LicenseKey TEXT NOT NULL DEFAULT '',
                 TenantId TEXT NOT NULL DEFAULT '', SiteName TEXT NOT NULL DEFAULT '', ActivatedAt TEXT NOT NULL DEFAULT '', ExpiresAt TEXT,
                 IsActive INTEGER NOT NULL DEFAULT 0, LastSyncedAt TEXT, LastSyncError TEXT, CloudEndpoint TEXT NOT NULL DEFAULT '')");
-            web.Database.ExecuteSqlRaw("INSERT INTO Licenses (LicenseKey, IsActive, ActivatedAt) VALUES ('WEB-KEY', 1, '2026-01-01 00:00:00')");
+            web.Database.ExecuteSqlRaw("INSERT INTO Licenses (LicenseKey, IsActive, ActivatedAt, CloudEndpoint) VALUES ('WEB-KEY', 1, '2026-01-01 00:00:00', 'http://127.0.0.1:9')");
         }
 
         var (host, main) = await StartAsync(dbPath, Args);

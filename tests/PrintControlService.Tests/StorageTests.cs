@@ -22,6 +22,8 @@ public class StorageTests
         var afterReset = await Poll(14);
         Assert.Equal(19, afterReset.PagesToday);
         Assert.Equal("kyocera", afterReset.Vendor); // a poll without identity keeps the last one
+        Assert.Equal(19, (await Poll(0)).PagesToday);
+        Assert.Equal(19, (await Poll(20)).PagesToday); // after an Offline poll (counter 0) the whole counter is not counted
 
         using (var ctx = db.Factory.CreateDbContext())
         {

@@ -30,6 +30,7 @@ sealed class TestDb
         {
             LicenseKey = "TEST-KEY", AgentToken = "agent-token", IsActive = true, CloudOnline = true,
             ActivatedAt = DateTime.UtcNow, LastSyncedAt = DateTime.UtcNow, SpatEnabled = false,
+            CloudEndpoint = "http://127.0.0.1:9", // a closed loopback port, never the built-in cloud
         };
         edit?.Invoke(license);
         using var db = Factory.CreateDbContext();

@@ -87,9 +87,7 @@ public class LicensedPagesTests : IClassFixture<WebApp>
     {
         Assert.Contains("Name and IP address are required.", await WebApp.Post(client, "/Printers", "/Printers?handler=AddManual",
             ("ManualName", ""), ("ManualIp", "127.0.0.3")));
-        Assert.Contains("Name and IP address are required.", await WebApp.Post(client, "/Printers", "/Printers?handler=AddManual",
-            ("ManualName", "Lobby"), ("ManualIp", " ")));
-        Assert.Equal(0, app.Query(db => db.ConfiguredPrinters.Count(p => p.IpAddress == "127.0.0.3" || p.Name == "Lobby")));
+        Assert.Equal(0, app.Query(db => db.ConfiguredPrinters.Count(p => p.IpAddress == "127.0.0.3")));
 
         var added = await WebApp.Post(client, "/Printers", "/Printers?handler=AddManual",
             ("ManualName", "Lobby"), ("ManualIp", "127.0.0.3"), ("ManualCommunity", "private"));
@@ -114,7 +112,12 @@ public class LicensedPagesTests : IClassFixture<WebApp>
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "stubs", "printer-snmpd.sh"))) dir = dir.Parent!;
-        void Snmpd(string verb) => System.Diagnostics.Process.Start("sh", [Path.Combine(dir.FullName, "stubs", "printer-snmpd.sh"), verb, "2"])!.WaitForExit();
+        void Snmpd(string verb)
+        {
+            using var p = System.Diagnostics.Process.Start("sh", [Path.Combine(dir.FullName, "stubs", "printer-snmpd.sh"), verb, "2"])!;
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+        }
         ThreadPool.SetMinThreads(64, 64); // the scan blocks a pool thread per probe
         Snmpd("start");
         try

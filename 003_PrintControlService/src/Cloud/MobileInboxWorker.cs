@@ -13,7 +13,7 @@ namespace PrintControlService.Cloud;
 /// </summary>
 public sealed class MobileInboxWorker : LicensedCloudWorker
 {
-    public static string InboxDir { get; } = Path.Combine(
+    private static string InboxDir { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrintControl", "inbox");
 
     public MobileInboxWorker(ILogger<MobileInboxWorker> logger,

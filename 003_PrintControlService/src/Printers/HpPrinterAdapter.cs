@@ -1,3 +1,6 @@
+using PrintControlService.Core.Models;
+using PrintControlService.Snmp;
+
 namespace PrintControlService.Printers;
 
 /// <summary>
@@ -6,9 +9,9 @@ namespace PrintControlService.Printers;
 /// </summary>
 public sealed class HpPrinterAdapter : IPrinterAdapter, IAsyncDisposable
 {
-    private readonly GenericSnmpIppAdapter _snmp;
+    private readonly PrinterAdapterContext _ctx;
 
-    public HpPrinterAdapter(PrinterAdapterContext ctx) => _snmp = new GenericSnmpIppAdapter(ctx);
+    public HpPrinterAdapter(PrinterAdapterContext ctx) => _ctx = ctx;
 
     public string VendorId => "hp";
     public string Manufacturer => "HP";
@@ -16,8 +19,21 @@ public sealed class HpPrinterAdapter : IPrinterAdapter, IAsyncDisposable
     public IReadOnlyList<AdapterProtocol> Protocols { get; } = new[] { AdapterProtocol.SnmpV2c };
 
     public Task<bool> ConnectAsync(CancellationToken ct = default) => Task.FromResult(true);
-    public Task<PrinterProbeResult> ProbeAsync(CancellationToken ct = default) => _snmp.ProbeAsync(ct);
-    public Task<AdapterDeviceStatus?> GetStatusAsync(CancellationToken ct = default) => _snmp.GetStatusAsync(ct);
+    public async Task<PrinterProbeResult> ProbeAsync(CancellationToken ct = default)
+    {
+        var status = await GetStatusAsync(ct);
+        var reachable = status is not null && status.State != "Offline";
+        return new PrinterProbeResult(reachable, reachable ? "snmp" : "none", status?.Model, status?.Serial,
+            status?.State ?? "Offline", [AdapterCapabilityMatrix.ForVendor(VendorId).Notes]);
+    }
+
+    public async Task<AdapterDeviceStatus?> GetStatusAsync(CancellationToken ct = default)
+    {
+        var s = await SnmpPoller.PollAsync(_ctx.PrinterName, _ctx.IpAddress, _ctx.SnmpCommunity, _ctx.SnmpTimeoutMs, ct);
+        if (s is null) return null;
+        var toners = System.Text.Json.JsonSerializer.Deserialize<List<TonerInfo>>(s.TonersJson) ?? new List<TonerInfo>();
+        return new AdapterDeviceStatus(s.Status, s.TotalPageCount, toners, s.Model, s.SerialNumber, "snmp", s.PolledAt);
+    }
 
     public Task<AdapterResult> UpsertAccountAsync(DeviceAccountMutation mutation, CancellationToken ct = default) => NotSupported();
     public Task<AdapterResult> DeleteAccountAsync(string accountId, CancellationToken ct = default) => NotSupported();
@@ -36,5 +52,5 @@ public sealed class HpPrinterAdapter : IPrinterAdapter, IAsyncDisposable
     private static Task<AdapterResult> NotSupported() => Task.FromResult(AdapterResult.NotSupported(
         "HP: SNMP status only — PIN at panel and job accounting need Workpath / Access Control (HP SDK licence)."));
 
-    public ValueTask DisposeAsync() => _snmp.DisposeAsync();
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
