@@ -10,7 +10,7 @@ public static class Brand
     public static readonly Color HeaderText = Color.FromArgb(32, 41, 56);
     public static readonly Color Paper      = Color.FromArgb(246, 247, 249);
     public static readonly Color Border     = Color.FromArgb(218, 222, 228);
-    static readonly Color Accent            = Color.FromArgb(0, 95, 184);
+    internal static readonly Color Accent   = Color.FromArgb(0, 95, 184);
 
     public static string? Asset(string name)
     {

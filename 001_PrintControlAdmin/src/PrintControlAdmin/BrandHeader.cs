@@ -24,7 +24,7 @@ public class BrandHeader : Control
         var flags = (rtl ? TextFormatFlags.Right | TextFormatFlags.RightToLeft : TextFormatFlags.Left);
         using var markFont = new Font(Font.FontFamily, MarkSize / 2.5f, FontStyle.Bold);
         using var titleFont = new Font(Font.FontFamily, 12f, FontStyle.Bold);
-        using var accent = new SolidBrush(Color.FromArgb(0, 95, 184));
+        using var accent = new SolidBrush(Brand.Accent);
         using var border = new SolidBrush(Brand.Border);
 
         g.FillRectangle(accent, mark);
