@@ -143,10 +143,12 @@ public class Worker : BackgroundService
         if (_active.ContainsKey(resolved) ||
             _active.Keys.Any(k => string.Equals(k, resolved, StringComparison.OrdinalIgnoreCase)))
             return;
+        CancellationTokenSource? cts = null;
+        SpoolerMonitor? monitor = null;
         try
         {
-            var cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-            var monitor = new SpoolerMonitor(resolved, _logger);
+            cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+            monitor = new SpoolerMonitor(resolved, _logger);
             monitor.PrintJobDetected += OnPrintJobDetected;
             monitor.Start(cts.Token);
             _active[resolved] = (monitor, cts);
@@ -163,6 +165,8 @@ public class Worker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to start monitor for printer: {Printer}", printerName);
+            monitor?.Dispose();
+            cts?.Dispose();
             var msg = printerName + ": " + ex.Message;
             if (!_monitorErrors.Any(e => e.StartsWith(printerName + ":", StringComparison.OrdinalIgnoreCase)))
                 _monitorErrors.Add(msg);

@@ -3,9 +3,11 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using PrintControl.Security;
 using PrintControlService.Cloud;
 using PrintControlService.Core.Interfaces;
@@ -13,6 +15,7 @@ using PrintControlService.Core.Models;
 using PrintControlService.Offline;
 using PrintControlService.Snmp;
 using PrintControlService.Spooler;
+using PrintControlService.Storage;
 
 namespace PrintControlService.Tests;
 
@@ -65,14 +68,16 @@ public class CloudTests
         Assert.Contains(_log, l => l.StartsWith("Cloud rejected credentials"));
     }
 
-    private async Task<LicenseInfo> PullQuotaRules(string? pathLockMode, string policyHmac, params object[] quotas)
+    /// <summary>The settings and quotas come signed in policyJson; the same fields beside it are unsigned and never applied.</summary>
+    private async Task<LicenseInfo> PullQuotaRules(string? pathLockMode, string? policyHmac, params object[] quotas)
     {
         await using var db = _db.Factory.CreateDbContext();
         var license = db.Licenses.Single();
-        const string policyJson = "{\"v\":1}";
+        var policyJson = JsonSerializer.Serialize(new { quotaMode = "perUser", pathLockMode, quotas });
         var envelope = JsonSerializer.Serialize(new
         {
-            quotaMode = "perUser", pathLockMode, quotas, policyJson,
+            quotaMode = "siteWide", pathLockMode = "enforce", quotas = new[] { new { userName = "mallory", allowedPages = 999, periodEnd = Period } },
+            policyJson,
             policyHmac = policyHmac == "" ? PolicyHmac.Compute(license.LicenseKey, license.AgentToken, policyJson) : policyHmac,
         });
         using var http = new HttpClient(new CloudHandler(envelope));
@@ -81,12 +86,15 @@ public class CloudTests
     }
 
     [Fact]
-    public async Task PullQuotaRules_HmacMismatchThrows_AndAppliesNothing()
+    public async Task PullQuotaRules_HmacMismatchOrMissingThrows_AndAppliesNothing()
     {
         _db.AddLicense();
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            PullQuotaRules("enforce", "00ff", new { userName = "alice", allowedPages = 10, periodEnd = Period }));
-        Assert.Equal("policy-hmac-mismatch", ex.Message);
+        foreach (var (hmac, error) in new[] { ("00ff", "policy-hmac-mismatch"), (null, "policy-hmac-missing") })
+        {
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                PullQuotaRules("enforce", hmac, new { userName = "alice", allowedPages = 10, periodEnd = Period }));
+            Assert.Equal(error, ex.Message);
+        }
         Assert.Null(await _db.Store.GetUserQuotaAsync("alice"));
         Assert.Equal("observe", (await _db.Store.GetLicenseAsync())!.PathLockMode);
     }
@@ -101,13 +109,35 @@ public class CloudTests
         var license = await PullQuotaRules(" Enforce ", "",
             new { userName = "alice", allowedPages = 200, usedPages = 10, periodEnd = Period },
             new { userName = "bob", allowedPages = 200, usedPages = 10, periodEnd = NextPeriod });
-        Assert.Equal("enforce", license.PathLockMode);
+        Assert.Equal(("enforce", "perUser"), (license.PathLockMode, license.QuotaMode));
+        Assert.Null(await _db.Store.GetUserQuotaAsync("mallory"));
         var alice = (await _db.Store.GetUserQuotaAsync("alice"))!;
         var bob = (await _db.Store.GetUserQuotaAsync("bob"))!;
         Assert.Equal((200, 50), (alice.AllowedPages, alice.UsedPages));
         Assert.Equal((200, 10, NextPeriod), (bob.AllowedPages, bob.UsedPages, bob.PeriodEnd));
 
         Assert.Equal("observe", (await PullQuotaRules("bogus", "")).PathLockMode);
+    }
+
+    [Fact]
+    public async Task LicensedCloudWorker_GoesOnPollingAfterARequestTimesOut()
+    {
+        _db.AddLicense();
+        var worker = new TimingOutWorker(_db.Factory,
+            new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
+        await worker.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && worker.Cycles < 2; i++) await Task.Delay(50);
+        await worker.StopAsync(CancellationToken.None);
+        Assert.True(worker.Cycles >= 2);
+    }
+
+    /// <summary>A worker on the shared loop whose first request times out as HttpClient's Timeout does.</summary>
+    private sealed class TimingOutWorker(IDbContextFactory<AppDbContext> db, IHttpClientFactory http)
+        : LicensedCloudWorker(NullLogger.Instance, db, http, TimeSpan.Zero, TimeSpan.FromMilliseconds(10))
+    {
+        public int Cycles;
+        protected override Task RunAsync(AppDbContext db, LicenseInfo license, HttpClient http, string endpoint, CancellationToken ct) =>
+            ++Cycles == 1 ? throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout.") : Task.CompletedTask;
     }
 
     /// <summary>The test's own cloud: GET /api/sync/quotas answers the envelope.</summary>

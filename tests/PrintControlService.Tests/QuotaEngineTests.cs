@@ -94,9 +94,10 @@ public class QuotaEngineTests
     {
         _db.AddLicense();
         var alice = new PrinterAccountInfo { Id = 1, PrinterName = "Office", AccountName = @"CORP\alice", PageLimit = 10, PageCount = 4 };
-        _accounts.Update("perUser", 0, [alice]);
+        _accounts.Update("perUser", 0, [alice with { Id = 9, PrinterName = "Lobby", IsBlocked = true }, alice]);
         Assert.Equal(PrintDecision.Block, await Decide(pages: 7));
-        Assert.Equal(PrintDecision.Allow, await Decide(pages: 3));
+        Assert.Equal(PrintDecision.Allow, await Decide(pages: 3)); // alice's account on Office, not the one on Lobby
+        Assert.Equal(PrintDecision.Block, await Decide(pages: 4)); // the 3 pages just let through count at once
 
         // The 3 pages this PC let through count once the next snapshot arrives: 4 + 3 + 6 of 14.
         _accounts.Update("siteWide", 14, [alice with { PageLimit = 0 }, alice with { Id = 2, AccountName = "bob", PageCount = 6 }]);

@@ -19,6 +19,8 @@ public class SpoolPageCounterTests
         Assert.Equal(2, SpoolPageCounter.CountPages(Stream("", session)));
         Assert.Equal(6, SpoolPageCounter.CountPages(Stream("@PJL SET COPIES=3\r\n", session)));
         Assert.Equal(4, SpoolPageCounter.CountPages(Stream("@PJL SET QTY=2\r\n@PJL SET COPIES=3\r\n", session)));
+        // The stream header line may end in a bare LF.
+        Assert.Equal(2, SpoolPageCounter.CountPages([.. Encoding.ASCII.GetBytes("\u001b%-12345X@PJL ENTER LANGUAGE=PCLXL\r\n) HP-PCL XL;2;0\n"), .. session]));
     }
 
     [Fact]

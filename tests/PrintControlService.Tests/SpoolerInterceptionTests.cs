@@ -55,6 +55,7 @@ public class SpoolerInterceptionTests
 
         Directory.CreateDirectory(run.Spool("Lobby"));
         var registry = run.Services.GetRequiredService<PrinterMonitorRegistry>();
+        Assert.False(registry.ReleaseHeld("Office", 99, "Lobby", NullLogger.Instance)); // no held copy: printed nowhere
         Assert.True(registry.ReleaseHeld("Office", held.SpoolerJobId, "Lobby", NullLogger.Instance));
 
         Assert.Empty(Directory.GetFiles(run.Spool("Office"), "*.job"));
@@ -62,6 +63,31 @@ public class SpoolerInterceptionTests
         Assert.Equal("00002.job", Path.GetFileName(Assert.Single(Directory.GetFiles(run.Spool("Lobby"), "*.job"))));
         Assert.Equal(File.ReadAllBytes(data), File.ReadAllBytes(run.Spool("PRINTERS/00002.SPL")));
         Assert.DoesNotContain(HoldStore.Load(), r => r.PrinterName == "Office" && r.SpoolerJobId == held.SpoolerJobId);
+    }
+
+    [Fact]
+    public async Task Restart_DecidesJobsQueuedWhileDown_AndKeepsHeldJobsHeld()
+    {
+        await using var run = await SpoolRun.StartAsync(quotaPages: null);
+        try
+        {
+            Assert.True(FindMeReprinter.TryReprint("Office", run.WriteData("held.pxl", copies: 1), "held", NullLogger.Instance));
+            await run.WaitForJobAsync(PrintDecision.Hold);
+
+            await run.RestartAsync(() =>
+            {
+                Assert.True(FindMeReprinter.TryReprint("Office", run.WriteData("early.pxl", copies: 1), "early", NullLogger.Instance));
+                return run.Db.Store.UpsertUserQuotaAsync(new UserQuota
+                    { UserName = Environment.UserName, AllowedPages = 10, PeriodEnd = DateTime.UtcNow.AddDays(30) });
+            });
+
+            Assert.Equal(2, (await run.WaitForJobAsync(PrintDecision.Allow)).SpoolerJobId);
+            Assert.True(File.Exists(run.Spool("Office/printed/00002.job")));
+            Assert.Contains("status=paused", File.ReadAllText(run.Spool("Office/00001.job")));
+            await using var db = await run.Db.Factory.CreateDbContextAsync();
+            Assert.Equal(2, await db.PrintJobs.CountAsync());
+        }
+        finally { HoldStore.Forget("Office", 1); }
     }
 
     /// <summary>The Worker joined to its store, QuotaEngine and registry as Program.cs joins them, on queue Office.</summary>
@@ -101,6 +127,16 @@ public class SpoolerInterceptionTests
 
         public string Spool(string path) => Path.Combine(_dir, "spool", path);
 
+        /// <summary>Stops the service, runs <paramref name="whileDown"/>, and starts a new Worker on the same spooler and DB.</summary>
+        public async Task RestartAsync(Func<Task> whileDown)
+        {
+            await _worker.StopAsync(CancellationToken.None);
+            _worker.Dispose();
+            await whileDown();
+            _worker = ActivatorUtilities.CreateInstance<Worker>(Services);
+            await _worker.StartAsync(CancellationToken.None);
+        }
+
         /// <summary>A PCL XL stream of three BeginPage operators, printed <paramref name="copies"/> times (PJL QTY).</summary>
         public string WriteData(string name, int copies)
         {
@@ -129,7 +165,8 @@ public class SpoolerInterceptionTests
         public async ValueTask DisposeAsync()
         {
             await _worker.StopAsync(CancellationToken.None);
-            await Services.DisposeAsync(); // Worker.Dispose stops the monitors
+            _worker.Dispose(); // stops the monitors
+            await Services.DisposeAsync();
             Directory.SetCurrentDirectory(_oldDir);
             Directory.Delete(_dir, true);
         }

@@ -80,9 +80,11 @@ public class StartTests
             }
             Assert.Equal("127.0.0.1", (await store.GetConfiguredPrintersAsync()).Single().GatewayHost);
 
-            await store.SavePrintJobAsync(new PrintJob { UserName = "alice", PrinterName = "Office", SourceJobId = 77, PolicyPackVersion = 2 });
-            await store.MarkJobsSyncedAsync(new[] { 77 });
-            Assert.Empty(await store.GetUnsyncedJobsAsync());
+            var synced = new PrintJob { UserName = "alice", PrinterName = "Office", SourceJobId = 77, PolicyPackVersion = 2 };
+            await store.SavePrintJobAsync(synced);
+            await store.SavePrintJobAsync(new PrintJob { UserName = "bob", PrinterName = "Office", SourceJobId = synced.Id });
+            await store.MarkJobsSyncedAsync(new[] { synced.Id });
+            Assert.Equal("bob", Assert.Single(await store.GetUnsyncedJobsAsync()).UserName);
 
             await store.UpsertPrinterStatusAsync(new PrinterStatus { PrinterName = "Office", IpAddress = "127.0.0.1", Vendor = "kyocera" });
             Assert.Equal("kyocera", (await store.GetPrinterStatusesAsync()).Single().Vendor);

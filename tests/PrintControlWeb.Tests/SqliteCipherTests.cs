@@ -55,4 +55,30 @@ public class SqliteCipherTests
         using var keyed = WebApp.Open(app.DbPath, keyed: true);
         Assert.Equal(1L, WebApp.Scalar(keyed, "SELECT count(*) FROM sqlite_master WHERE name = 'Licenses'"));
     }
+
+    [Fact]
+    public void Unreadable_key_file_is_kept_not_replaced_by_a_new_key()
+    {
+        var saved = File.Exists(MachineKey.KeyPath) ? File.ReadAllBytes(MachineKey.KeyPath) : null;
+        try
+        {
+            File.WriteAllBytes(MachineKey.KeyPath, [1, 2, 3]); // not a blob this machine protected
+            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => MachineKey.Ensure());
+            Assert.Equal([1, 2, 3], File.ReadAllBytes(MachineKey.KeyPath));
+        }
+        finally
+        {
+            if (saved is null) File.Delete(MachineKey.KeyPath); else File.WriteAllBytes(MachineKey.KeyPath, saved);
+        }
+    }
+
+    [Fact]
+    public void Initialize_takes_over_the_lock_of_a_program_that_died_holding_it()
+    {
+        var owner = new Thread(() => new Mutex(false, @"Global\PrintControl.SqliteCipher.Init").WaitOne());
+        owner.Start();
+        owner.Join(); // it ended without releasing the lock
+
+        SqliteCipher.Initialize(Path.Combine(Path.GetTempPath(), $"pcweb-nodb-{Guid.NewGuid():N}.db"));
+    }
 }

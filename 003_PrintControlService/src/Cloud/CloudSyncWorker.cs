@@ -134,7 +134,11 @@ public class CloudSyncWorker : BackgroundService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
 
         // Apply any queued local (cloud-outage) decisions regardless of cloud sync.
-        await ProcessLocalDecisionsAsync(db, ct);
+        try { await ProcessLocalDecisionsAsync(db, ct); }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            _logger.LogError(ex, "Applying local decisions failed — retried next cycle.");
+        }
 
         var license = await db.Licenses.FirstOrDefaultAsync(ct);
         if (license is null
@@ -249,6 +253,8 @@ public class CloudSyncWorker : BackgroundService
         if (envelope is null) return;
 
         // ── Signed policy verification (fail-closed) ─────────────────────
+        if (string.IsNullOrWhiteSpace(envelope.PolicyHmac))
+            throw new InvalidOperationException("policy-hmac-missing");
         if (!string.IsNullOrWhiteSpace(envelope.PolicyHmac))
         {
             if (string.IsNullOrWhiteSpace(envelope.PolicyJson)
@@ -259,6 +265,9 @@ public class CloudSyncWorker : BackgroundService
             }
             if (DateTime.TryParse(envelope.IssuedAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var issued))
                 license.LastCloudUtc = issued.ToUniversalTime();
+            // Apply only what the signature covers: the verified policy section.
+            envelope = JsonSerializer.Deserialize<CloudQuotaEnvelope>(envelope.PolicyJson, _json)
+                ?? throw new InvalidOperationException("policy-hmac-mismatch");
         }
 
         license.QuotaMode       = envelope.QuotaMode ?? "perUser";

@@ -38,7 +38,7 @@ public abstract class LicensedCloudWorker : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await CycleAsync(stoppingToken); }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
             catch (Exception ex) { _logger.LogWarning(ex, "{Worker} cycle failed.", GetType().Name); }
             await Task.Delay(_interval, stoppingToken);
         }

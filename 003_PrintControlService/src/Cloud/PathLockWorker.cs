@@ -41,7 +41,7 @@ public sealed class PathLockWorker : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await CycleAsync(stoppingToken); }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
             catch (Exception ex) { _logger.LogDebug(ex, "PathLockWorker cycle"); }
             await Task.Delay(_interval, stoppingToken);
         }

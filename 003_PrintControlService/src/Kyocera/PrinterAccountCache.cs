@@ -9,24 +9,34 @@ public class PrinterAccountCache
 {
     private readonly ConcurrentDictionary<int, int> _pendingPcPages = new();
     private volatile AccountSnapshot _snapshot = new("perUser", 0, []);
+    private readonly object _swap = new();
 
     /// <summary>Atomically replace snapshot after a push. PC pages that were counted but are still below the pushed value are cleared.</summary>
     public void Update(string quotaMode, int siteLimit, IEnumerable<PrinterAccountInfo> accounts)
     {
-        var list = accounts.Select(a =>
+        lock (_swap) // AddPcPages cannot slip in between reading and clearing the pending pages
         {
-            if (_pendingPcPages.TryGetValue(a.Id, out var pend) && pend > a.PcPageCount)
-                return a with { PcPageCount = pend };
-            _pendingPcPages.TryRemove(a.Id, out _);
-            return a;
-        }).ToArray();
-        _snapshot = new AccountSnapshot(quotaMode, siteLimit, list);
+            var list = accounts.Select(a =>
+            {
+                if (_pendingPcPages.TryGetValue(a.Id, out var pend) && pend > a.PcPageCount)
+                    return a with { PcPageCount = pend };
+                _pendingPcPages.TryRemove(a.Id, out _);
+                return a;
+            }).ToArray();
+            _snapshot = new AccountSnapshot(quotaMode, siteLimit, list);
+        }
     }
 
     /// <summary>After a job releases, immediately credit its pages to that account so the next print sees fresh data.</summary>
     public void AddPcPages(int accountId, int pages)
     {
-        _pendingPcPages.AddOrUpdate(accountId, pages, (_, old) => old + pages);
+        lock (_swap)
+        {
+            _pendingPcPages.AddOrUpdate(accountId, pages, (_, old) => old + pages);
+            var snap = _snapshot;
+            _snapshot = new AccountSnapshot(snap.QuotaMode, snap.SiteLimit, snap.Accounts
+                .Select(a => a.Id == accountId ? a with { PcPageCount = a.PcPageCount + pages } : a).ToArray());
+        }
     }
 
     public void ClearPcPages(int accountId) => _pendingPcPages.TryRemove(accountId, out _);
@@ -44,8 +54,8 @@ public sealed class AccountSnapshot(string quotaMode, int siteLimit, PrinterAcco
     {
         var target = NormalizeName(userName);
         if (target.Length == 0) return null;
-        return Accounts.FirstOrDefault(a =>
-            NormalizeName(a.PcName) == target || NormalizeName(a.AccountName) == target);
+        return Accounts.FirstOrDefault(a => string.Equals(a.PrinterName, printerName, StringComparison.OrdinalIgnoreCase) &&
+            (NormalizeName(a.PcName) == target || NormalizeName(a.AccountName) == target));
     }
 
     public static string NormalizeName(string? s)

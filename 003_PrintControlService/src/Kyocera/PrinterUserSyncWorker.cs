@@ -44,7 +44,7 @@ public partial class PrinterUserSyncWorker : BackgroundService
         while (!ct.IsCancellationRequested)
         {
             try   { await SyncCycleAsync(ct); }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex) { _logger.LogError(ex, "PrinterUserSyncWorker cycle error."); }
 
             await Task.Delay(_interval, ct);
@@ -321,7 +321,7 @@ public partial class PrinterUserSyncWorker : BackgroundService
 
     private async Task AcknowledgeChangeAsync(HttpClient http, string baseUrl, int changeId, CancellationToken ct)
     {
-        try { await http.DeleteAsync($"{baseUrl}/api/sync/kyocera/pending-changes/{changeId}", ct); }
+        try { using var resp = await http.DeleteAsync($"{baseUrl}/api/sync/kyocera/pending-changes/{changeId}", ct); resp.EnsureSuccessStatusCode(); }
         catch (Exception ex) { _logger.LogWarning(ex, "Failed to acknowledge pending change #{Id}.", changeId); }
     }
 

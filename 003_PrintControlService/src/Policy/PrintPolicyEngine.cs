@@ -29,13 +29,15 @@ public static class PrintPolicyEngine
     {
         string json;
         string mode;
+        int version;
         lock (Gate)
         {
             json = _json;
             mode = _mode;
+            version = _version;
         }
 
-        var result = new PolicyResult { Mode = mode, PackVersion = _version };
+        var result = new PolicyResult { Mode = mode, PackVersion = version };
         List<JsonElement> rules;
         try
         {

@@ -51,6 +51,7 @@ public static class FindMeReprinter
                 pDatatype = "RAW"
             };
 
+            var raw = File.ReadAllBytes(splPath); // read before the document starts, so a failed read leaves none open
             if (StartDocPrinter(hPrinter, 1, di1) == 0)
             {
                 logger.LogWarning("Find-Me reprint: StartDocPrinter failed on '{Printer}'.", targetPrinter);
@@ -59,7 +60,6 @@ public static class FindMeReprinter
 
             StartPagePrinter(hPrinter);
 
-            var raw = File.ReadAllBytes(splPath);
             byte[] buf;
             if (!string.IsNullOrWhiteSpace(spatToken))
             {

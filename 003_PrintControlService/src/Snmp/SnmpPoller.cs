@@ -9,7 +9,7 @@ namespace PrintControlService.Snmp;
 /// <summary>
 /// Polluje tiskarnu pres SNMP - printer status, total page count, toners.
 /// Standard OIDy (RFC 1759 + Printer MIB 2.0):
-///   1.3.6.1.2.1.25.3.2.1.5.1                  - printerStatus
+///   1.3.6.1.2.1.25.3.5.1.1.1                  - hrPrinterStatus
 ///   1.3.6.1.2.1.43.10.2.1.4.1.1               - prtMarkerLifeCount (total impressions)
 ///   1.3.6.1.2.1.43.11.1.1.6.1.{i}             - prtMarkerSuppliesDescription
 ///   1.3.6.1.2.1.43.11.1.1.8.1.{i}             - prtMarkerSuppliesMaxCapacity
@@ -17,7 +17,7 @@ namespace PrintControlService.Snmp;
 /// </summary>
 public static class SnmpPoller
 {
-    private const string OidPrinterStatus = "1.3.6.1.2.1.25.3.2.1.5.1";
+    private const string OidPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
     private const string OidLifePageCount = "1.3.6.1.2.1.43.10.2.1.4.1.1";
     private const string OidTonerDesc = "1.3.6.1.2.1.43.11.1.1.6.1";
     private const string OidTonerMax = "1.3.6.1.2.1.43.11.1.1.8.1";

@@ -58,8 +58,11 @@ public static class HoldStore
 
             lock (Gate)
             {
-                var all = Load();
-                // Replace any prior record of this job id on this printer.
+                var all = Load(strict: true);
+                // Replace any prior record of this job id on this printer, and its spool copy.
+                foreach (var old in all.FindAll(r => r.SpoolerJobId == job.SpoolerJobId && string.Equals(r.PrinterName, job.PrinterName, StringComparison.OrdinalIgnoreCase)))
+                    if (!string.IsNullOrEmpty(old.SplPath))
+                        try { System.IO.File.Delete(old.SplPath); } catch { /* best effort */ }
                 all.RemoveAll(r => r.SpoolerJobId == job.SpoolerJobId && string.Equals(r.PrinterName, job.PrinterName, StringComparison.OrdinalIgnoreCase));
                 all.Add(rec);
                 System.IO.File.WriteAllText(IndexPath, JsonSerializer.Serialize(all, Json));
@@ -77,7 +80,7 @@ public static class HoldStore
         {
             lock (Gate)
             {
-                var all = Load();
+                var all = Load(strict: true);
                 var gone = all.FindAll(r => r.SpoolerJobId == spoolerJobId && string.Equals(r.PrinterName, printerName, StringComparison.OrdinalIgnoreCase));
                 all.RemoveAll(r => gone.Contains(r));
                 foreach (var r in gone)
@@ -96,7 +99,8 @@ public static class HoldStore
         }
     }
 
-    public static List<HeldRecord> Load()
+    /// <param name="strict">Throw when the index cannot be read, so that it is never written back empty.</param>
+    public static List<HeldRecord> Load(bool strict = false)
     {
         try
         {
@@ -104,7 +108,7 @@ public static class HoldStore
                 return new List<HeldRecord>();
             return JsonSerializer.Deserialize<List<HeldRecord>>(System.IO.File.ReadAllText(IndexPath)) ?? new List<HeldRecord>();
         }
-        catch
+        catch when (!strict)
         {
             return new List<HeldRecord>();
         }

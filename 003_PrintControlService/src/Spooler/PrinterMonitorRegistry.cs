@@ -71,6 +71,8 @@ public sealed class PrinterMonitorRegistry
                 logger.LogWarning("Find-Me reprint to '{Dest}' failed — leaving job held on '{Src}'.", destination, printerName);
                 return false;
             }
+            logger.LogWarning("Find-Me: no held copy of job {Job} to reprint on '{Dest}' — leaving it held on '{Src}'.", spoolerJobId, destination, printerName);
+            return false;
         }
         else
         {

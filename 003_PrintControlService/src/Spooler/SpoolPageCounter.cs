@@ -148,9 +148,9 @@ public static class SpoolPageCounter
             var ml = IndexOf(d, marker, 0);
             if (ml < 0)
                 continue;
-            var eol = IndexOf(d, "\r\n", ml);
+            var eol = IndexOf(d, "\n", ml); // the header line ends in LF or CR+LF
             if (eol >= 0)
-                return eol + 2;
+                return eol + 1;
         }
         return 0;
     }

@@ -38,6 +38,8 @@ public class SpoolerMonitor : IDisposable
     private readonly HashSet<int> _processedJobs = new();
     private Thread? _watchThread;
     private CancellationToken _cancellationToken;
+    // The last JOB_INFO_2 buffer: its pDevMode points into it, so it lives until the next lookup.
+    private nint _jobInfoBuffer = nint.Zero;
 
     public SpoolerMonitor(string printerName, ILogger logger)
     {
@@ -78,8 +80,9 @@ public class SpoolerMonitor : IDisposable
         _logger.LogInformation("Printer '{Printer}' queue resumed on startup.", _printerName);
 
         // Re-pause any jobs already in the queue from before this start so none of
-        // them prints unchecked.
+        // them prints unchecked, then decide the ones no earlier decision holds.
         RehydrateHeldJobs();
+        ProcessNewJobs();
 
         // Watch for job add and job change events.
         _changeHandle = SpoolerInterop.FindFirstPrinterChangeNotification(
@@ -271,12 +274,15 @@ public class SpoolerMonitor : IDisposable
             "Rehydrating {Count} held job(s) in '{Printer}' — leaving them paused.",
             jobIds.Count, _printerName);
 
+        var held = HoldStore.Load();
         foreach (int jobId in jobIds)
         {
             // PAUSE, never the other way round - a job we don't already have a
             // decision for must not be allowed through unchecked.
             SpoolerInterop.SetJob(_printerHandle, jobId, 0, nint.Zero, SpoolerInterop.JOB_CONTROL.JOB_CONTROL_PAUSE);
-            _processedJobs.Add(jobId);
+            // A job held before the restart keeps waiting for its release; any other is decided now.
+            if (held.Exists(r => r.SpoolerJobId == jobId && string.Equals(r.PrinterName, _printerName, StringComparison.OrdinalIgnoreCase)))
+                _processedJobs.Add(jobId);
         }
     }
 
@@ -327,7 +333,7 @@ public class SpoolerMonitor : IDisposable
         try
         {
             bool success = SpoolerInterop.EnumJobs(_printerHandle, 0, 100, 1, buffer, needed, out needed, out returned);
-            if (!success) return ids;
+            if (!success) return Marshal.GetLastWin32Error() == 122 ? GetQueuedJobIds() : ids; // a job arrived in between: ask again
 
             int structSize = Marshal.SizeOf<SpoolerInterop.JOB_INFO_1>();
             for (int i = 0; i < returned; i++)
@@ -394,7 +400,8 @@ public class SpoolerMonitor : IDisposable
         }
         finally
         {
-            Marshal.FreeHGlobal(buffer);
+            Marshal.FreeHGlobal(_jobInfoBuffer);
+            _jobInfoBuffer = buffer;
         }
     }
 
@@ -473,6 +480,8 @@ public class SpoolerMonitor : IDisposable
             SpoolerInterop.SetPrinter(_printerHandle, 0, nint.Zero, SpoolerInterop.PRINTER_CONTROL.PRINTER_CONTROL_RESUME);
             SpoolerInterop.ClosePrinter(_printerHandle);
         }
+        Marshal.FreeHGlobal(_jobInfoBuffer);
+        _jobInfoBuffer = nint.Zero;
     }
 }
 

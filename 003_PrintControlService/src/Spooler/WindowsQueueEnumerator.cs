@@ -28,7 +28,7 @@ public static class WindowsQueueEnumerator
             try
             {
                 if (!EnumPrinters(flags, null, level, ptr, needed, out _, out var count) || count <= 0)
-                    return names;
+                    return Marshal.GetLastWin32Error() == 122 ? ListPhysicalQueues() : names; // a printer was added in between: ask again
 
                 var size = Marshal.SizeOf<PRINTER_INFO_4>();
                 for (var i = 0; i < count; i++)

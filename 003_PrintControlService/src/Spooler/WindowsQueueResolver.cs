@@ -93,7 +93,7 @@ public static class WindowsQueueResolver
                     continue;
 
                 if (string.Equals(portName, ip, StringComparison.OrdinalIgnoreCase) ||
-                    portName.Contains(ip, StringComparison.OrdinalIgnoreCase))
+                    System.Text.RegularExpressions.Regex.IsMatch(portName, $@"(?<![\d.]){System.Text.RegularExpressions.Regex.Escape(ip)}(?![\d.])"))
                     return name;
 
                 if (portHosts.TryGetValue(portName, out var host) &&

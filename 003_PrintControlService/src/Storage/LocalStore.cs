@@ -127,7 +127,7 @@ public class LocalStore : ILocalStore
         // Prefer Id (DB identity). Fall back to SourceJobId for jobs whose Id
         // is still 0 (e.g., legacy entries or reconciler artifacts).
         var jobs = await db.PrintJobs
-            .Where(j => ids.Contains(j.Id) || ids.Contains(j.SourceJobId))
+            .Where(j => ids.Contains(j.Id) || (j.Id == 0 && ids.Contains(j.SourceJobId)))
             .ToListAsync();
 
         foreach (var job in jobs)

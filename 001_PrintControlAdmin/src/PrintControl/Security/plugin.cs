@@ -27,7 +27,8 @@ public static class MachineKey
         if (File.Exists(path))
         {
             byte[] enc0 = File.ReadAllBytes(path);
-            try { return ProtectedData.Unprotect(enc0, null, DataProtectionScope.LocalMachine); } catch { }
+            try { return ProtectedData.Unprotect(enc0, null, DataProtectionScope.LocalMachine); }
+            catch (Exception ex) { throw new CryptographicException("The database key file '" + path + "' cannot be unprotected.", ex); }
         }
         byte[] key = RandomNumberGenerator.GetBytes(32);
         byte[] enc = ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine);
@@ -99,7 +100,8 @@ public static class SqliteCipher
         bool acquired = false;
         try
         {
-            acquired = InitMutex.WaitOne(TimeSpan.FromSeconds(45));
+            try { acquired = InitMutex.WaitOne(TimeSpan.FromSeconds(45)); }
+            catch (AbandonedMutexException) { acquired = true; } // its last owner died: the lock is ours now
             InitializeCore(dbPath);
         }
         finally
@@ -225,6 +227,6 @@ public sealed class SqlCipherInterceptor : DbConnectionInterceptor
             cmd.CommandText = "PRAGMA cipher_memory_security = ON";
             try { cmd.ExecuteNonQuery(); } catch { }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidOperationException("The SQLCipher key could not be applied to the connection.", ex); }
     }
 }

@@ -29,10 +29,14 @@ public static class MachineKey
         {
             var blob = File.ReadAllBytes(keyPath);
             try { return ProtectedData.Unprotect(blob, null, DataProtectionScope.LocalMachine); }
-            catch { /* unreadable key file → fall through to key repair */ }
+            catch (Exception ex)
+            {
+                // Never overwrite the key the database is encrypted with.
+                throw new CryptographicException($"The database key file '{keyPath}' cannot be unprotected.", ex);
+            }
         }
 
-        // Missing or unreadable key file: generate a new key.
+        // Missing key file: generate a new key.
         var plain = RandomNumberGenerator.GetBytes(32);
         var blob2 = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);
         File.WriteAllBytes(keyPath, blob2);
@@ -83,7 +87,8 @@ public static class SqliteCipher
         bool acquired = false;
         try
         {
-            acquired = InitMutex.WaitOne(TimeSpan.FromSeconds(45));
+            try { acquired = InitMutex.WaitOne(TimeSpan.FromSeconds(45)); }
+            catch (System.Threading.AbandonedMutexException) { acquired = true; } // its last owner died: the lock is ours now
             // On timeout, proceed without the lock.
             InitializeCore(dbPath);
         }
@@ -301,9 +306,10 @@ public sealed class SqlCipherInterceptor : Microsoft.EntityFrameworkCore.Diagnos
             cmd.CommandText = "PRAGMA cipher_memory_security = ON";
             try { cmd.ExecuteNonQuery(); } catch { /* optional setting */ }
         }
-        catch
+        catch (Exception ex)
         {
-            // ConnectionOpened must never throw.
+            // An unkeyed connection must not go on to create or write a plaintext database.
+            throw new InvalidOperationException("The SQLCipher key could not be applied to the connection.", ex);
         }
     }
 }

@@ -35,9 +35,10 @@ public static class EnvelopeCrypto
     }
 
     /// <summary>
-    /// Unwrap an envelope body back to plain JSON text; on any structural or
-    /// auth failure return the body unchanged so failures surface as the normal
-    /// deserialization errors rather than new ones.
+    /// Unwrap an envelope body back to plain JSON text; on a structural failure
+    /// return the body unchanged so failures surface as the normal deserialization
+    /// errors rather than new ones. An envelope that fails authentication (tampered,
+    /// or sealed with another key) throws CryptographicException.
     /// </summary>
     public static string UnwrapToJson(byte[] key, string body)
     {
@@ -54,7 +55,7 @@ public static class EnvelopeCrypto
             gcm.Decrypt(iv, cipher, tag, plain);
             return Encoding.UTF8.GetString(plain);
         }
-        catch { return body; }
+        catch (Exception ex) when (ex is not CryptographicException) { return body; }
     }
 
     private static readonly JsonSerializerOptions EnvJson = new()

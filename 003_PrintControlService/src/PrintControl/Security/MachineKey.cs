@@ -26,7 +26,11 @@ public static class MachineKey
             {
                 return ProtectedData.Unprotect(blob, null, DataProtectionScope.LocalMachine);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // Never overwrite the key the database is encrypted with.
+                throw new CryptographicException($"The database key file '{path}' cannot be unprotected.", ex);
+            }
         }
         var plain = RandomNumberGenerator.GetBytes(32);
         var sealed_ = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);

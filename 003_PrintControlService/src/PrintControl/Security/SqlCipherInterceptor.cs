@@ -31,6 +31,9 @@ public sealed class SqlCipherInterceptor : DbConnectionInterceptor
             cmd.CommandText = "PRAGMA cipher_memory_security = ON";
             try { cmd.ExecuteNonQuery(); } catch { } // SQLCipher 4 only — ignore where unsupported
         }
-        catch { }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException("The SQLCipher key could not be applied to the connection.", ex);
+        }
     }
 }

@@ -37,7 +37,8 @@ namespace PrintControl.Security
             bool gotLock = false;
             try
             {
-                gotLock = InitMutex.WaitOne(TimeSpan.FromSeconds(45));
+                try { gotLock = InitMutex.WaitOne(TimeSpan.FromSeconds(45)); }
+                catch (AbandonedMutexException) { gotLock = true; } // its last owner died: the lock is ours now
                 InitializeCore(dbPath);
             }
             finally

@@ -191,7 +191,8 @@ public class IndexModel : PageModel
             {
                 var scope = new ManagementScope(@"root\StandardCimv2");
                 using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT Name, PrinterHostAddress FROM MSFT_PrinterPort"));
-                foreach (var o in searcher.Get())
+                using var ports = searcher.Get();
+                foreach (var o in ports) using (o)
                 {
                     var name = o["Name"]?.ToString() ?? "";
                     var ip = o["PrinterHostAddress"]?.ToString() ?? "";
@@ -204,7 +205,8 @@ public class IndexModel : PageModel
             try
             {
                 using var searcher = new ManagementObjectSearcher("SELECT Name, HostAddress FROM Win32_TCPIPPrinterPort");
-                foreach (var o in searcher.Get())
+                using var ports = searcher.Get();
+                foreach (var o in ports) using (o)
                 {
                     var name = o["Name"]?.ToString() ?? "";
                     var ip = o["HostAddress"]?.ToString() ?? "";
@@ -215,7 +217,8 @@ public class IndexModel : PageModel
             catch { }
 
             using var ps = new ManagementObjectSearcher("SELECT Name, PortName FROM Win32_Printer");
-            foreach (var o in ps.Get())
+            using var found = ps.Get();
+            foreach (var o in found) using (o)
             {
                 var pName = o["Name"]?.ToString() ?? "";
                 var pPort = o["PortName"]?.ToString() ?? "";
