@@ -255,20 +255,17 @@ public class CloudSyncWorker : BackgroundService
         // ── Signed policy verification (fail-closed) ─────────────────────
         if (string.IsNullOrWhiteSpace(envelope.PolicyHmac))
             throw new InvalidOperationException("policy-hmac-missing");
-        if (!string.IsNullOrWhiteSpace(envelope.PolicyHmac))
+        if (string.IsNullOrWhiteSpace(envelope.PolicyJson)
+            || !PolicyHmac.Verify(license.LicenseKey, license.AgentToken,
+                envelope.PolicyJson, envelope.PolicyHmac))
         {
-            if (string.IsNullOrWhiteSpace(envelope.PolicyJson)
-                || !PolicyHmac.Verify(license.LicenseKey, license.AgentToken,
-                    envelope.PolicyJson, envelope.PolicyHmac))
-            {
-                throw new InvalidOperationException("policy-hmac-mismatch");
-            }
-            if (DateTime.TryParse(envelope.IssuedAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var issued))
-                license.LastCloudUtc = issued.ToUniversalTime();
-            // Apply only what the signature covers: the verified policy section.
-            envelope = JsonSerializer.Deserialize<CloudQuotaEnvelope>(envelope.PolicyJson, _json)
-                ?? throw new InvalidOperationException("policy-hmac-mismatch");
+            throw new InvalidOperationException("policy-hmac-mismatch");
         }
+        if (DateTime.TryParse(envelope.IssuedAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var issued))
+            license.LastCloudUtc = issued.ToUniversalTime();
+        // Apply only what the signature covers: the verified policy section.
+        envelope = JsonSerializer.Deserialize<CloudQuotaEnvelope>(envelope.PolicyJson, _json)
+            ?? throw new InvalidOperationException("policy-hmac-mismatch");
 
         license.QuotaMode       = envelope.QuotaMode ?? "perUser";
         license.SitePageLimit   = envelope.SitePageLimit;

@@ -60,10 +60,11 @@ public static class HoldStore
             {
                 var all = Load(strict: true);
                 // Replace any prior record of this job id on this printer, and its spool copy.
-                foreach (var old in all.FindAll(r => r.SpoolerJobId == job.SpoolerJobId && string.Equals(r.PrinterName, job.PrinterName, StringComparison.OrdinalIgnoreCase)))
+                var replaced = all.FindAll(r => r.SpoolerJobId == job.SpoolerJobId && string.Equals(r.PrinterName, job.PrinterName, StringComparison.OrdinalIgnoreCase));
+                all.RemoveAll(r => replaced.Contains(r));
+                foreach (var old in replaced)
                     if (!string.IsNullOrEmpty(old.SplPath))
                         try { System.IO.File.Delete(old.SplPath); } catch { /* best effort */ }
-                all.RemoveAll(r => r.SpoolerJobId == job.SpoolerJobId && string.Equals(r.PrinterName, job.PrinterName, StringComparison.OrdinalIgnoreCase));
                 all.Add(rec);
                 System.IO.File.WriteAllText(IndexPath, JsonSerializer.Serialize(all, Json));
             }
