@@ -25,6 +25,7 @@ public class CryptoTests
     [Fact]
     public void UnreadableKeyFile_IsKept_AndNoConnectionOpensWithoutTheKey()
     {
+        SQLitePCL.Batteries_V2.Init();
         var keyPath = MachineKey.KeyPath;
         var saved = File.Exists(keyPath) ? File.ReadAllBytes(keyPath) : null;
         var dbPath = Path.Combine(Path.GetTempPath(), $"pc-svc-nokey-{Guid.NewGuid():N}.db");
