@@ -175,8 +175,8 @@ public class KyoceraClient : IDisposable
                 return false;
             }
 
-            string Lm(string prop) => KyoceraCgi.OnOffRadio(KyoceraCgi.MatchModelValue(modelJs, prop));
-            string Ln(string prop) => KyoceraCgi.MatchModelValue(modelJs, prop) ?? "";
+            string ModelOnOff(string prop) => KyoceraCgi.OnOffRadio(KyoceraCgi.MatchModelValue(modelJs, prop));
+            string ModelValue(string prop) => KyoceraCgi.MatchModelValue(modelJs, prop) ?? "";
 
             // Mirror of the current settings. Field names differ between the model file (strXxxVal)
             // and the form (arg0N_Xxx).
@@ -188,16 +188,16 @@ public class KyoceraClient : IDisposable
                 ["func"] = "setAuthSettings",
                 ["hidden"] = csrfToken,
                 ["arg01_AuthMode"] = authMode,
-                ["arg02_AuthHost"] = Ln("strAuthHostVal"),
-                ["arg03_PortNumber"] = Ln("strPortNumberVal"),
-                ["arg04_AuthType"] = Ln("strAuthTypeVal"),
-                ["arg05_AthDefDomain"] = Ln("strAthDefDomainVal"),
-                ["arg06_AthNetUsrPrprty"] = Lm("strAthNetUsrPrprtyVal"),
-                ["arg07_GroupAuth"] = Lm("strMngSetGroupAuthorizationVal"),
-                ["arg08_LocalAuth"] = Lm("strMngSetUserListSettingVal"),
-                ["arg09_GuestAuth"] = Lm("strGuestAuthorizationVal"),
-                ["arg10_SimpleLogin"] = Lm("strSimpleLoginVal"),
-                ["arg11_pinloging"] = Lm("strPinLoginVal"),
+                ["arg02_AuthHost"] = ModelValue("strAuthHostVal"),
+                ["arg03_PortNumber"] = ModelValue("strPortNumberVal"),
+                ["arg04_AuthType"] = ModelValue("strAuthTypeVal"),
+                ["arg05_AthDefDomain"] = ModelValue("strAthDefDomainVal"),
+                ["arg06_AthNetUsrPrprty"] = ModelOnOff("strAthNetUsrPrprtyVal"),
+                ["arg07_GroupAuth"] = ModelOnOff("strMngSetGroupAuthorizationVal"),
+                ["arg08_LocalAuth"] = ModelOnOff("strMngSetUserListSettingVal"),
+                ["arg09_GuestAuth"] = ModelOnOff("strGuestAuthorizationVal"),
+                ["arg10_SimpleLogin"] = ModelOnOff("strSimpleLoginVal"),
+                ["arg11_pinloging"] = ModelOnOff("strPinLoginVal"),
                 ["arg12_Guest2"] = reject ? "0" : "1",
                 ["submit001"] = "OK"
             };

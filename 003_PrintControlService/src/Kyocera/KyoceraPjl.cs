@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace PrintControlService.Kyocera;
 
 /// <summary>
@@ -32,7 +30,6 @@ public static class KyoceraPjl
             return false;
         }
 
-        _ = Encoding.ASCII;
         return false;
     }
 
@@ -43,7 +40,7 @@ public static class KyoceraPjl
         // EMF: first record type usually 0x00000001.
         if (data[0] == 0x01 && data[1] == 0x00 && data[2] == 0x00 && data[3] == 0x00)
             return true;
-        // XPS zip or OpenXPS paket.
+        // XPS zip or OpenXPS packet.
         if (data[0] == 0x50 && data[1] == 0x4B) // PK
             return true;
         if (data.Length >= 2 && data[0] == 0x1B && data[1] is >= 0x40 and <= 0x5F)

@@ -113,12 +113,11 @@ public partial class PrinterUserSyncWorker : BackgroundService
     {
         try
         {
-            var result = await PrintControl.Security.CloudHttp.GetJsonAsync<List<PendingChangeDto>>(
+            return await PrintControl.Security.CloudHttp.GetJsonAsync<List<PendingChangeDto>>(
                 http, license,
                 baseUrl + "/api/sync/kyocera/pending-changes",
                 _json,
                 ct);
-            return result;
         }
         catch (Exception ex)
         {
@@ -154,13 +153,13 @@ public partial class PrinterUserSyncWorker : BackgroundService
 
             var payload = ParsePayload(change.Payload);
             // The cloud enriched the payload with the account's actual printer name.
-            var printer = payload.GetValueOrDefault("printerName") ?? "";
+            var printerName = payload.GetValueOrDefault("printerName") ?? "";
 
-            var kyoPrinter = printers.FirstOrDefault(p => p.Name.Equals(printer, StringComparison.OrdinalIgnoreCase));
+            var kyoPrinter = printers.FirstOrDefault(p => p.Name.Equals(printerName, StringComparison.OrdinalIgnoreCase));
             if (kyoPrinter is null)
             {
                 _logger.LogWarning("Pending change #{Id} ({Action}): printer '{P}' not found in local credentials — leaving in queue.",
-                    change.Id, change.Action, printer);
+                    change.Id, change.Action, printerName);
                 continue;
             }
 
@@ -233,11 +232,11 @@ public partial class PrinterUserSyncWorker : BackgroundService
         }
         _deviceHealth.ReportSuccess(printer.Name);
 
-        bool applied = change.Action switch
+        return change.Action switch
         {
             "create" => (await adapter.UpsertAccountAsync(new DeviceAccountMutation(
                 DeviceAccountAction.Create, kyoId, accName,
-                int.TryParse(payload.GetValueOrDefault("pageLimit"), out var cl) ? cl : 0), ct)).Ok,
+                int.TryParse(payload.GetValueOrDefault("pageLimit"), out var pageLimit) ? pageLimit : 0), ct)).Ok,
 
             "setLimit" => await ApplySetLimitAsync(adapter, accounts, printer.Name, kyoId, accName, payload, ct),
 
@@ -246,7 +245,7 @@ public partial class PrinterUserSyncWorker : BackgroundService
 
             "enable" => (await adapter.UpsertAccountAsync(new DeviceAccountMutation(
                 DeviceAccountAction.Enable, kyoId, accName,
-                int.TryParse(payload.GetValueOrDefault("kyoceraLimit"), out var ek) ? ek : 0), ct)).Ok,
+                int.TryParse(payload.GetValueOrDefault("kyoceraLimit"), out var kyoceraLimit) ? kyoceraLimit : 0), ct)).Ok,
 
             "delete" => (await adapter.DeleteAccountAsync(kyoId, ct)).Ok,
 
@@ -259,8 +258,6 @@ public partial class PrinterUserSyncWorker : BackgroundService
 
             _ => LogUnknownAndReportApplied(change.Action, enforceLike)
         };
-
-        return applied;
     }
 
     /// <summary>
@@ -271,7 +268,7 @@ public partial class PrinterUserSyncWorker : BackgroundService
     private bool LogUnknownAndReportApplied(string action, bool enforceLike)
     {
         _logger.LogWarning("Unknown pending change action '{Action}' — skipping.", action);
-        return enforceLike ? false : true;
+        return !enforceLike;
     }
 
     /// <summary>
