@@ -333,7 +333,7 @@ public class CloudSyncWorker : BackgroundService
                 existing.IsBlocked    = cq.IsBlocked;
                 existing.LastSyncedAt = DateTime.UtcNow;
                 // Same period: cloud & local increments race in 30 s windows —
-                // never regress local usage (bypass-abuse, Review T-PL3/SR).
+                // never regress local usage (bypass-abuse).
                 // New period: cloud has definitively rolled over.
                 existing.UsedPages    = newPeriod ? cq.UsedPages : Math.Max(existing.UsedPages, cq.UsedPages);
             }
@@ -634,10 +634,7 @@ public class CloudSyncWorker : BackgroundService
             bool ok;
             if (string.Equals(d.Action, "approve", StringComparison.OrdinalIgnoreCase))
             {
-                string? token = null;
-                string? gwHost = null;
-                int gwPort = 9100;
-                var (mintOk, tok, host, port) = await MintReleaseSpatAsync(
+                var (mintOk, token, gwHost, gwPort) = await MintReleaseSpatAsync(
                     db, license, d.PrinterName, d.TargetPrinter, d.SpoolerJobId, ct);
                 if (!mintOk)
                 {
@@ -645,7 +642,6 @@ public class CloudSyncWorker : BackgroundService
                         d.SpoolerJobId, d.PrinterName);
                     continue;   // Applied stays false → retried on next sync tick
                 }
-                token = tok; gwHost = host; gwPort = port;
                 ok = _registry.ReleaseHeld(d.PrinterName, d.SpoolerJobId, d.TargetPrinter, _logger,
                     token, gatewayHost: gwHost, gatewayPort: gwPort);
             }
@@ -691,11 +687,11 @@ public class CloudSyncWorker : BackgroundService
 
         var destPrinter = await db.ConfiguredPrinters.FirstOrDefaultAsync(p => p.Name == dest, ct);
         string? gwHost = null;
-        int gwPort = 9100;
-        if (GatewayTarget.TryResolveOrRemap(_config, destPrinter, out var ghost, out var gport))
+        int gwPort = GatewayTarget.DefaultPort;
+        if (GatewayTarget.TryResolveOrRemap(_config, destPrinter, out var resolvedHost, out var resolvedPort))
         {
-            gwHost = ghost;
-            gwPort = gport;
+            gwHost = resolvedHost;
+            gwPort = resolvedPort;
         }
 
         if (!_spat.Enabled)
@@ -710,12 +706,12 @@ public class CloudSyncWorker : BackgroundService
             IsColor       = held?.IsColor ?? false,
             SpoolerJobId  = spoolerJobId,
         };
-        var ip = await _spat.TryMintAsync(license, identity, ct);
-        if (ip == "spat-disabled")
+        var token = await _spat.TryMintAsync(license, identity, ct);
+        if (token == "spat-disabled")
             return (true, null, gwHost, gwPort);   // no registered key (SPEC §10.2)
-        if (string.IsNullOrEmpty(ip))
+        if (string.IsNullOrEmpty(token))
             return (false, null, gwHost, gwPort);
-        return (true, ip, gwHost, gwPort);
+        return (true, token, gwHost, gwPort);
     }
 
     // ── HTTP helpers ─────────────────────────────────────────────────────────

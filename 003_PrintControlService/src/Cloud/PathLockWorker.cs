@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace PrintControlService.Cloud;
 
 /// <summary>
-/// Phase 21c — agent-side PathLock, always server-owned mode.
+/// Agent-side PathLock, always server-owned mode.
 ///
 /// Every 15 minutes: report each configured printer's raw-port reachability
 /// to /api/sync/path-lock, with local hold-enforcement armed only while the

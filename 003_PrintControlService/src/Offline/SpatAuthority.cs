@@ -52,7 +52,7 @@ public sealed class SpatAuthority
         {
             using var http = CloudHttp.Create(_httpFactory, license);
             var baseUrl = CloudHttp.NormalizeEndpoint(license.CloudEndpoint);
-            var response = await CloudHttp.PostJsonReturningAsync<CapabilityResponse>(
+            var cap = await CloudHttp.PostJsonReturningAsync<CapabilityResponse>(
                 http,
                 license,
                 $"{baseUrl}/api/sync/capability",
@@ -68,7 +68,6 @@ public sealed class SpatAuthority
                 Json,
                 ct);
 
-            var cap = response;
             if (cap is null)
                 return null;
             if (!cap.Enabled)

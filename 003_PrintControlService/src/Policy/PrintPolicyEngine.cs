@@ -69,7 +69,7 @@ public static class PrintPolicyEngine
             if (!Matches(rule, ctx))
                 continue;
             string id = rule.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
-            int pri = rule.TryGetProperty("priority", out var pEl) && pEl.TryGetInt32(out var pri0) ? pri0 : 0;
+            int pri = rule.TryGetProperty("priority", out var pEl) && pEl.TryGetInt32(out var parsedPriority) ? parsedPriority : 0;
             matched.Add((pri, id, rule));
         }
 

@@ -33,8 +33,8 @@ public static class MachineKey
             }
         }
         var plain = RandomNumberGenerator.GetBytes(32);
-        var sealed_ = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);
-        File.WriteAllBytes(path, sealed_);
+        var protectedKey = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);
+        File.WriteAllBytes(path, protectedKey);
         try { new FileInfo(path).Attributes |= FileAttributes.Hidden; } catch { }
         return plain;
     }

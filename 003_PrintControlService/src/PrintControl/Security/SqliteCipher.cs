@@ -132,7 +132,7 @@ namespace PrintControl.Security
                 using (var cmd = conn.CreateCommand())
                 {
                     try { cmd.CommandText = "PRAGMA key = ''"; cmd.ExecuteNonQuery(); } catch { }
-                    cmd.CommandText = $"ATTACH DATABASE '{esc(enc)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
+                    cmd.CommandText = $"ATTACH DATABASE '{EscapeSqlLiteral(enc)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = "SELECT sqlcipher_export('enc')";
                     cmd.ExecuteNonQuery();
@@ -174,6 +174,6 @@ namespace PrintControl.Security
                 try { if (File.Exists(extra)) File.Delete(extra); } catch { }
         }
 
-        private static string esc(string p) => p.Replace("'", "''");
+        private static string EscapeSqlLiteral(string p) => p.Replace("'", "''");
     }
 }
