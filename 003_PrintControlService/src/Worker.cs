@@ -213,8 +213,7 @@ public class Worker : BackgroundService
                     }
                     else
                     {
-                        var issued = await _spat.TryMintAsync(license, job);
-                        var spatMint = issued;
+                        var spatMint = await _spat.TryMintAsync(license, job);
                         if (string.IsNullOrEmpty(spatMint))
                         {
                             _logger.LogWarning(

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using PrintControlService.Core.Models;
 using PrintControlService.Kyocera;
 using PrintControlService.Snmp;
+using PrintControlService.Vendors;
 
 namespace PrintControlService.Printers;
 
@@ -41,11 +42,11 @@ public sealed class KyoceraPrinterAdapter : IPrinterAdapter, IAsyncDisposable
 
     public static readonly string[] CapabilityTags =
     {
-        "spooler",
-        "snmp",
-        "ipp",
-        "jobAccounting",
-        "EmbeddedAppReady=bridge",
+        VendorCatalog.Spooler,
+        VendorCatalog.Snmp,
+        VendorCatalog.Ipp,
+        VendorCatalog.JobAccounting,
+        VendorCatalog.EmbeddedAppBridge,
         "panelUnlock=/m/u/{printer}",
     };
 

@@ -42,11 +42,11 @@ public class QuotaEngine
 
     public async Task<PrintDecision> EvaluateAsync(PrintJob job)
     {
-        // ── 0) Kyocera Command Center: look up the cached account for this job ────
+        // ── Kyocera Command Center: look up the cached account for this job ────
         var snap      = _accountCache.Snapshot;
         var kyoAcc = snap.Find(job.PrinterName, job.UserName);
 
-        // ── 0.5) Licence gate ────────────────────────────────────────────────────
+        // ── Licence gate ────────────────────────────────────────────────────
         //    Unlicensed agents block — nothing is printable until the licence is
         //    activated. Fail CLOSED.
         var license = await _store.GetLicenseAsync();
@@ -58,7 +58,7 @@ public class QuotaEngine
             return FinalizeWithPolicy(job, blocked);
         }
 
-        // ── 0.55) Offline policy gate ───────────────────────────────────────────
+        // ── Offline policy gate ───────────────────────────────────────────
         // After grace, unreachable cloud follows OfflineMode (hold | failclosed | failopen).
         var offlineGate = ApplyOfflineGate(license);
         if (offlineGate is { } offlineGated && offlineGated != PrintDecision.Allow)
@@ -73,7 +73,7 @@ public class QuotaEngine
             return FinalizeWithPolicy(job, offlineGated);
         }
 
-        // ── 0.6) Enforce mode — anonymous users and open bypass paths ────────────
+        // ── Enforce mode — anonymous users and open bypass paths ────────────
         //    Open mode (default): pass-through — NOT blocked by path checks.
         //    Enforce mode: anonymous users blocked (secure SMB), and printers reachable
         //    outside the agent queue (9100 / IPP open) are treated as open bypass.
@@ -123,7 +123,7 @@ public class QuotaEngine
             return kyoDecision;
         }
 
-        // ── 1) Determine if we're in siteWide mode and fetch in-memory quota ────
+        // ── Determine if we're in siteWide mode and fetch in-memory quota ────
         var isSiteWide = license?.QuotaMode == "siteWide";
         UserQuota? quota = null;
         if (!isSiteWide)
@@ -131,7 +131,7 @@ public class QuotaEngine
             quota = await _store.GetUserQuotaAsync(job.UserName);
         }
 
-        // ── 2) Evaluate decision based on data loaded from Cloud ────────────────
+        // ── Evaluate decision based on data loaded from Cloud ────────────────
         PrintDecision decision;
         if (isSiteWide)
         {
@@ -145,7 +145,7 @@ public class QuotaEngine
         decision = ApplyFindMe(decision, license);
         decision = FinalizeWithPolicy(job, decision);
 
-        // ── 3) Decide & update local counter (ONLY if Allow) ────────────────────
+        // ── Decide & update local counter (ONLY if Allow) ────────────────────
         if (decision == PrintDecision.Allow)
         {
             if (isSiteWide)

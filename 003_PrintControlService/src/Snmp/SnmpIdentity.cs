@@ -11,9 +11,9 @@ namespace PrintControlService.Snmp;
 /// </summary>
 public static class SnmpIdentity
 {
-    private const string OidSysDescr = "1.3.6.1.2.1.1.1.0";
-    private const string OidSysObjectId = "1.3.6.1.2.1.1.2.0";
-    private const string OidSysName = "1.3.6.1.2.1.1.5.0";
+    internal const string OidSysDescr = "1.3.6.1.2.1.1.1.0";
+    internal const string OidSysObjectId = "1.3.6.1.2.1.1.2.0";
+    internal const string OidSysName = "1.3.6.1.2.1.1.5.0";
     private const string OidSerial = "1.3.6.1.2.1.43.5.1.1.17.1";
     private const string OidPrinterName = "1.3.6.1.2.1.43.5.1.1.16.1";
     private const string OidHrDeviceDescr = "1.3.6.1.2.1.25.3.2.1.3.1";

@@ -32,17 +32,17 @@ public static class SnmpPoller
             var communityStr = new OctetString(community);
 
             // 1) základní info
-            var phase1Vars = new List<Variable>
+            var statusVars = new List<Variable>
             {
                 new(new ObjectIdentifier(OidPrinterStatus)),
                 new(new ObjectIdentifier(OidLifePageCount))
             };
 
-            var phase1 = await Task.Run(() =>
-                Messenger.Get(VersionCode.V2, endpoint, communityStr, phase1Vars, timeoutMs), ct);
+            var statusResult = await Task.Run(() =>
+                Messenger.Get(VersionCode.V2, endpoint, communityStr, statusVars, timeoutMs), ct);
 
-            var statusCode = ReadInt(phase1[0].Data);
-            var pageCount = ReadInt(phase1[1].Data, -1);
+            var statusCode = ReadInt(statusResult[0].Data);
+            var pageCount = ReadInt(statusResult[1].Data, -1);
 
             var statusText = statusCode switch
             {

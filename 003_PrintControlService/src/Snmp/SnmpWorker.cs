@@ -110,9 +110,9 @@ public class SnmpWorker : BackgroundService
 
     private async Task RunDiscoveryAsync(string community, int timeoutMs, CancellationToken ct)
     {
-        var configured_subnets = _config.GetSection("Discovery:Subnets").Get<List<string>>() ?? [];
-        var subnets = configured_subnets.Count > 0
-            ? configured_subnets
+        var configuredSubnets = _config.GetSection("Discovery:Subnets").Get<List<string>>() ?? [];
+        var subnets = configuredSubnets.Count > 0
+            ? configuredSubnets
             : DetectLocalSubnets();
 
         if (subnets.Count == 0)
@@ -128,16 +128,15 @@ public class SnmpWorker : BackgroundService
         foreach (var subnet in subnets)
         {
             if (ct.IsCancellationRequested) break;
-            var scan = await ScanSubnetAsync(subnet, community, timeoutMs, ct);
-            found.AddRange(scan);
+            found.AddRange(await ScanSubnetAsync(subnet, community, timeoutMs, ct));
         }
 
         // Expose only printers that are not configured yet.
         var configured = await _store.GetConfiguredPrintersAsync();
-        var configured_ips = configured.Select(p => p.IpAddress).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var configuredIps = configured.Select(p => p.IpAddress).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         LastDiscovered = found
-            .Where(p => !configured_ips.Contains(p.IpAddress)) // only new ones — no duplicate entry
+            .Where(p => !configuredIps.Contains(p.IpAddress)) // only new ones — no duplicate entry
             .DistinctBy(p => p.IpAddress)
             .ToList()
             .AsReadOnly();
@@ -160,10 +159,10 @@ public class SnmpWorker : BackgroundService
                 var endpoint = new IPEndPoint(IPAddress.Parse(ip), 161);
                 var vars = new List<Variable>
                 {
-                    new(new ObjectIdentifier("1.3.6.1.2.1.1.5.0")),       // sysName
-                    new(new ObjectIdentifier("1.3.6.1.2.1.25.3.2.1.5.1")), // prtDeviceStatus
-                    new(new ObjectIdentifier("1.3.6.1.2.1.1.2.0")),        // sysObjectID
-                    new(new ObjectIdentifier("1.3.6.1.2.1.1.1.0")),        // sysDescr
+                    new(new ObjectIdentifier(SnmpIdentity.OidSysName)),
+                    new(new ObjectIdentifier("1.3.6.1.2.1.25.3.2.1.5.1")), // hrDeviceStatus
+                    new(new ObjectIdentifier(SnmpIdentity.OidSysObjectId)),
+                    new(new ObjectIdentifier(SnmpIdentity.OidSysDescr)),
                 };
 
                 var result = await Task.Run(() =>

@@ -47,7 +47,7 @@ public sealed class PrinterMonitorRegistry
         ILogger logger,
         string? spatToken = null,
         string? gatewayHost = null,
-        int gatewayPort = 9100)
+        int gatewayPort = GatewayTarget.DefaultPort)
     {
         var destination = string.IsNullOrWhiteSpace(targetPrinter) ? printerName : targetPrinter.Trim();
 

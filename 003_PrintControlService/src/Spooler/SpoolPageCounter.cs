@@ -103,20 +103,20 @@ public static class SpoolPageCounter
                     i += (int)arrayBytes;
                     break;
                 }
-                case 0xD0: i += 2; break;        // attr ubyte
+                case 0xD0: i += 2; break;        // ubyte_xy
                 case 0xD1:
-                case 0xD3: i += 4; break;        // attr uint16 / sint16
+                case 0xD3: i += 4; break;        // uint16_xy / sint16_xy
                 case 0xD2:
                 case 0xD4:
-                case 0xD5: i += 8; break;        // attr uint32 / sint32 / real32
-                case 0xE0: i += 4; break;        // point ubyte
+                case 0xD5: i += 8; break;        // uint32_xy / sint32_xy / real32_xy
+                case 0xE0: i += 4; break;        // ubyte_box
                 case 0xE1:
-                case 0xE3: i += 8; break;        // point uint16 / sint16
+                case 0xE3: i += 8; break;        // uint16_box / sint16_box
                 case 0xE2:
                 case 0xE4:
-                case 0xE5: i += 16; break;     // point uint32 / sint32 / real32
-                case 0xF8: i += 1; break;        // embedded data byte
-                case 0xF9: i += 2; break;        // embedded data uint16
+                case 0xE5: i += 16; break;     // uint32_box / sint32_box / real32_box
+                case 0xF8: i += 1; break;        // attr_ubyte
+                case 0xF9: i += 2; break;        // attr_uint16
                 case 0xFA:                       // embedded data uint32
                     if (i + 4 > n)
                         return beginPages;
@@ -173,7 +173,7 @@ public static class SpoolPageCounter
         var any = false;
         while (q < d.Length && d[q] >= (byte)'0' && d[q] <= (byte)'9')
         {
-            v = Math.Min((long)int.MaxValue, v * 10 + (d[q] - (byte)'0'));
+            v = Math.Min(int.MaxValue, v * 10 + (d[q] - (byte)'0'));
             any = true;
             q++;
         }

@@ -35,11 +35,11 @@ public static class WindowsQueueResolver
 
         if (want.Length > 0)
         {
-            var socket = queues.FirstOrDefault(q =>
+            var containsMatch = queues.FirstOrDefault(q =>
                 q.Contains(want, StringComparison.OrdinalIgnoreCase) ||
                 want.Contains(q, StringComparison.OrdinalIgnoreCase));
-            if (socket != null)
-                return socket;
+            if (containsMatch != null)
+                return containsMatch;
 
             var token = want.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                 .OrderByDescending(t => t.Length)
@@ -70,10 +70,10 @@ public static class WindowsQueueResolver
         try
         {
             var portHosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            using (var port = new ManagementObjectSearcher(
+            using (var ports = new ManagementObjectSearcher(
                        "SELECT Name, HostAddress FROM Win32_TCPIPPrinterPort"))
             {
-                foreach (ManagementObject obj in port.Get())
+                foreach (ManagementObject obj in ports.Get())
                 {
                     var name = obj["Name"]?.ToString() ?? "";
                     var host = obj["HostAddress"]?.ToString() ?? "";

@@ -326,15 +326,15 @@ public class LocalStore : ILocalStore
         // v1.3.15 — token de agente devuelto por /api/agent/activate
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN AgentToken    TEXT    NOT NULL DEFAULT ''");
 
-        // v1.3.15 — Fase B — offline grace policy + cloud revocation flag
+        // v1.3.15 — offline grace policy + cloud revocation flag
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN OfflineMode      TEXT    NOT NULL DEFAULT 'hold'");
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN MaxOfflineHours  INTEGER NOT NULL DEFAULT 72");
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN CloudOnline      INTEGER NOT NULL DEFAULT 0");
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN PolicyCachedAt   TEXT");
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN AuthRevoked      INTEGER NOT NULL DEFAULT 0");
-        // v1.3.16 — Fase B1 — sticky last-known cloud reachability
+        // v1.3.16 — sticky last-known cloud reachability
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN LastCloudUtc     TEXT");
-        // v1.3.16 — Fase B1 — feature toggles fetched from cloud (per-licence).
+        // v1.3.16 — feature toggles fetched from cloud (per-licence).
         // SpatEnabled and SecureSmb default to TRUE so an existing v1.3.15
         // deployment doesn't silently lose those features after upgrade.
         await TryAlter(db, "ALTER TABLE Licenses ADD COLUMN SpatEnabled INTEGER DEFAULT 1");
@@ -411,7 +411,7 @@ public class LocalStore : ILocalStore
         await TryAlter(db, "ALTER TABLE PrinterStatuses ADD COLUMN BaselineDate      TEXT    NOT NULL DEFAULT ''");
 
         // Columnas añadidas en v1.3.15 — Printer Capabilities Profile
-        // Filled by SnmpPoller from sysObjectID / prtGeneralSerialNumber /
+        // Filled by SnmpIdentity from sysObjectID / prtGeneralSerialNumber /
         // hrDevice*. The agent uses them client-side for upload-strategy
         // diagnostics and the cloud stores them for fleet reporting.
         await TryAlter(db, "ALTER TABLE PrinterStatuses ADD COLUMN Vendor            TEXT    NOT NULL DEFAULT ''");
