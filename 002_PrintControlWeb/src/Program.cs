@@ -151,7 +151,7 @@ internal class Program
         {
             var lang = ctx.Request.Query["lang"].ToString();
             if (lang is "ar" or "en")
-                ctx.Response.Cookies.Append("pc_lang", lang, new CookieOptions { Expires = DateTimeOffset.UtcNow.AddYears(1), Path = "/", IsEssential = true });
+                ctx.Response.Cookies.Append(Ui.CookieName, lang, new CookieOptions { Expires = DateTimeOffset.UtcNow.AddYears(1), Path = "/", IsEssential = true });
             await next();
         });
 

@@ -8,8 +8,7 @@ public static class Ui
 
     public static bool IsArabic(HttpRequest request)
     {
-        var query = request.Query["lang"];
-        var q = query.ToString();
+        var q = request.Query["lang"].ToString();
         if (q == "ar" || q == "en")
             return q == "ar";
 

@@ -38,8 +38,8 @@ public static class MachineKey
 
         // Missing key file: generate a new key.
         var plain = RandomNumberGenerator.GetBytes(32);
-        var blob2 = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);
-        File.WriteAllBytes(keyPath, blob2);
+        var protectedKey = ProtectedData.Protect(plain, null, DataProtectionScope.LocalMachine);
+        File.WriteAllBytes(keyPath, protectedKey);
         try { new FileInfo(keyPath).Attributes |= FileAttributes.Hidden; } catch { }
         return plain;
     }
@@ -218,7 +218,7 @@ public static class SqliteCipher
             }
             catch { }
 
-            cmd.CommandText = $"ATTACH DATABASE '{esc(enc)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
+            cmd.CommandText = $"ATTACH DATABASE '{EscapeSqlLiteral(enc)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
             cmd.ExecuteNonQuery();
             cmd.CommandText = "SELECT sqlcipher_export('enc')";
             cmd.ExecuteNonQuery();
@@ -273,7 +273,7 @@ public static class SqliteCipher
         }
     }
 
-    private static string esc(string p) => p.Replace("'", "''");
+    private static string EscapeSqlLiteral(string p) => p.Replace("'", "''");
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
 namespace PrintControlWeb.Models;
 
 /// <summary>
-/// A job-level decision (approve, deny or release) recorded for a print job.
+/// A job-level decision (approve or reject) recorded for a print job.
 /// </summary>
 public class LocalJobDecision
 {
@@ -19,7 +19,7 @@ public class LocalJobDecision
     public int SpoolerJobId { get; set; }
 
     /// <summary>
-    /// Target printer of the original job.
+    /// Printer an approved job is released to (Find-Me); null for the original printer.
     /// </summary>
     public string? TargetPrinter { get; set; }
 

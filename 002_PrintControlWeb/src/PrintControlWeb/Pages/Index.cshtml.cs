@@ -37,7 +37,7 @@ public class IndexModel(WebDbContext db) : PageModel
         License = await _db.Licenses.OrderByDescending(l => l.ActivatedAt).FirstOrDefaultAsync();
         ServiceStatus = await _db.ServiceStatuses.FindAsync(1);
 
-        await LoadDevStatsAsync();
+        await LoadTodayStatsAsync();
 
         Input.CloudEndpoint = ResolveDefaultEndpoint(License?.CloudEndpoint);
 
@@ -242,7 +242,7 @@ public class IndexModel(WebDbContext db) : PageModel
         return RedirectToPage();
     }
 
-    private async Task LoadDevStatsAsync()
+    private async Task LoadTodayStatsAsync()
     {
         var today = DateTime.Today;
         TotalUsers = await _db.UserQuotas.CountAsync();

@@ -41,7 +41,7 @@ public class IndexModel : PageModel
         if (scanJson != null)
             scanResults = System.Text.Json.JsonSerializer.Deserialize<List<DetectedPrinter>>(scanJson) ?? new();
 
-        var addedIps = Configured.Where(c => !string.IsNullOrEmpty(c.IpAddress)).Select(c => c.IpAddress!)
+        var addedIps = Configured.Where(c => !string.IsNullOrEmpty(c.IpAddress)).Select(c => c.IpAddress)
                                   .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         Candidates = windowsDetected.Concat(scanResults)
