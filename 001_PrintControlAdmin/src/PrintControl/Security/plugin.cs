@@ -26,14 +26,14 @@ public static class MachineKey
         string path = KeyPath;
         if (File.Exists(path))
         {
-            byte[] enc0 = File.ReadAllBytes(path);
-            try { return ProtectedData.Unprotect(enc0, null, DataProtectionScope.LocalMachine); }
+            byte[] blob = File.ReadAllBytes(path);
+            try { return ProtectedData.Unprotect(blob, null, DataProtectionScope.LocalMachine); }
             catch (Exception ex) { throw new CryptographicException("The database key file '" + path + "' cannot be unprotected.", ex); }
         }
         byte[] key = RandomNumberGenerator.GetBytes(32);
-        byte[] enc = ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine);
-        File.WriteAllBytes(path, enc);
-        try { var fi = new FileInfo(path); fi.Attributes |= FileAttributes.Hidden; } catch { }
+        byte[] protectedKey = ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine);
+        File.WriteAllBytes(path, protectedKey);
+        try { new FileInfo(path).Attributes |= FileAttributes.Hidden; } catch { }
         return key;
     }
 
@@ -161,7 +161,7 @@ public static class SqliteCipher
             conn.Open();
             using var cmd = conn.CreateCommand();
             try { cmd.CommandText = "PRAGMA key = ''"; cmd.ExecuteNonQuery(); } catch { }
-            cmd.CommandText = $"ATTACH DATABASE '{esc(tmp)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
+            cmd.CommandText = $"ATTACH DATABASE '{EscapeSqlLiteral(tmp)}' AS enc KEY \"x'{MachineKey.Hex()}'\"";
             cmd.ExecuteNonQuery();
             cmd.CommandText = "SELECT sqlcipher_export('enc')";
             cmd.ExecuteNonQuery();
@@ -200,7 +200,7 @@ public static class SqliteCipher
         foreach (var e in extras) { try { if (File.Exists(e)) File.Delete(e); } catch { } }
     }
 
-    private static string esc(string p) => p.Replace("'", "''");
+    private static string EscapeSqlLiteral(string p) => p.Replace("'", "''");
 }
 
 public sealed class SqlCipherInterceptor : DbConnectionInterceptor
